@@ -1,0 +1,9 @@
+using Vintagestory.API.Client;
+
+namespace Coinage.Classes;
+
+struct GenMeshResult
+{
+    public MeshData MeshData;
+    public bool IsCustomMesh;
+}

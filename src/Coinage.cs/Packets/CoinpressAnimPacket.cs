@@ -1,0 +1,10 @@
+using ProtoBuf;
+
+namespace Coinage.Packets;
+
+[ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
+class CoinpressAnimPacket
+{
+  public bool AnimationActive;
+  public float AnimationSpeed;
+}

@@ -1,0 +1,10 @@
+using ProtoBuf;
+
+namespace Coinage.Packets;
+
+[ProtoContract]
+class NetworkOpenDialog
+{
+  [ProtoMember(1)]
+  public int AdminDialog { get; set; } = 1;
+}

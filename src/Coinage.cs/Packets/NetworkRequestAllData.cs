@@ -1,0 +1,11 @@
+using Coinage.Classes.Enums;
+using ProtoBuf;
+
+namespace Coinage.Packets;
+
+[ProtoContract]
+class NetworkRequestAllData
+{
+  [ProtoMember(1)]
+  public EnumRequestThing Thing { get; set; }
+}

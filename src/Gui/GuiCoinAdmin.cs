@@ -1,0 +1,103 @@
+using Coinage.Classes.Enums;
+using Coinage.Util;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using static Vintagestory.API.Client.GuiElement;
+
+namespace Coinage.Gui;
+
+internal class GuiCoinAdmin : GuiDialog
+{
+    private EnumRequestThing _tabThing;
+    private GuiElementCellList<long> _listElement = null!;
+    private bool _isLoading;
+
+    public override string ToggleKeyCombinationCode => "";
+
+    public GuiCoinAdmin(ICoreClientAPI capi) : base(capi)
+    {
+        ComposeGuis();
+    }
+
+    private GuiTab[] Tabs => [
+        new GuiTab { Name = LangUtils.Get("admindialog-tab-design"), Active = _tabThing == EnumRequestThing.Design },
+        new GuiTab { Name = LangUtils.Get("admindialog-tab-shape"), Active = _tabThing == EnumRequestThing.Shape }
+    ];
+
+    private void ComposeGuis()
+    {
+        ElementBounds dialogBounds = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle);
+
+        ElementBounds bgBounds = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
+        bgBounds.BothSizing = ElementSizing.FitToChildren;
+
+        ElementBounds bounds = ElementBounds.Fixed(0, 0, scaled(400), scaled(30));
+        ElementBounds derpBounds = bounds.BelowCopy().WithFixedHeight(scaled(300));
+        ElementBounds listBounds = derpBounds.CopyOnlySize().WithFixedWidth(derpBounds.fixedWidth - 20);
+        ElementBounds scrollbarBounds = listBounds.RightCopy().WithFixedWidth(20);
+
+        CairoFont font = CairoFont.WhiteMediumText();
+        CairoFont hoverFont = CairoFont.WhiteMediumText().WithColor(GuiStyle.LinkTextColor);
+        CairoFont tabFont = CairoFont.TextInput();
+
+        ClearComposers();
+        SingleComposer = capi.Gui.CreateCompo("coin-admindialog", dialogBounds)
+            .AddShadedDialogBG(bgBounds)
+            .AddDialogTitleBar(LangUtils.Get("admindialog-title"), () => TryClose())
+            .BeginChildElements(bgBounds)
+                .AddHorizontalTabs(Tabs, bounds, HandleTabClicked, font, hoverFont)
+                .BeginClip(derpBounds)
+                .AddInset(derpBounds.CopyOnlySize(), 4)
+                .AddIf(_tabThing == EnumRequestThing.Design)
+                    .AddCellList<int>(listBounds, HandleCreateDesignCell, key: "list")
+                .EndIf()
+                .AddIf(_tabThing == EnumRequestThing.Shape)
+                    .AddCellList<int>(listBounds, HandleCreateShapeCell, key: "list")
+                .EndIf()
+                .EndClip()
+                .AddVerticalScrollbar(HandleScroll, scrollbarBounds)
+            .EndChildElements()
+            .Compose();
+
+        capi.ModLoader.GetModSystem<CoinageModSystem>().FetchAllCoinData(_tabThing, res =>
+        {
+            _listElement.ReloadCells(res.ThingIds);
+            _isLoading = false;
+        });
+    }
+
+    private void HandleTabClicked(int index)
+    {
+        if (_isLoading)
+        {
+            return;
+        }
+
+        _tabThing = (EnumRequestThing)index;
+        _isLoading = true;
+        ComposeGuis();
+    }
+
+    private void HandleScroll(float scrollValue)
+    {
+        _listElement.Bounds.fixedY = 0 - scrollValue;
+        _listElement.Bounds.CalcWorldBounds();
+    }
+
+    private IGuiElementCell HandleCreateDesignCell(int id, ElementBounds bounds)
+    {
+        return new GuiElementDesignDetailCell(capi, bounds, CollectibleUtils.GetCoinDesign(id), () =>
+        {
+            Logger.Notification("ASDA");
+        });
+    }
+
+    private IGuiElementCell HandleCreateShapeCell(int id, ElementBounds bounds)
+    {
+        return new GuiElementDesignDetailCell(capi, bounds, CollectibleUtils.GetCoinDesign(id), () =>
+        {
+            Logger.Notification("AAA");
+        });
+    }
+
+}

@@ -1,0 +1,8 @@
+using Vintagestory.API.Common;
+
+namespace Coinage.Items;
+
+internal sealed class ItemAnvilDie : Item
+{
+    public const string Identifier = "anvildie";
+}

@@ -1,0 +1,11 @@
+using Coinage.Classes;
+using ProtoBuf;
+
+namespace Coinage.Packets;
+
+[ProtoContract]
+internal class NetworkResponseConfig
+{
+    [ProtoMember(1)]
+    public Config Config { get; set; }
+}
