@@ -4,7 +4,6 @@ using Coinage.BlockEntityRenderers;
 using Coinage.Extensions;
 using Coinage.Items;
 using Coinage.Packets;
-using Coinage.Sounds;
 using Coinage.Systems;
 using Coinage.Util;
 using Vintagestory.API.Client;

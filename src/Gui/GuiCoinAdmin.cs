@@ -49,15 +49,16 @@ internal class GuiCoinAdmin : GuiDialog
                 .BeginClip(derpBounds)
                 .AddInset(derpBounds.CopyOnlySize(), 4)
                 .AddIf(_tabThing == EnumRequestThing.Design)
-                    .AddCellList<int>(listBounds, HandleCreateDesignCell, key: "list")
+                    .AddCellList<long>(listBounds, HandleCreateDesignCell, key: "list")
                 .EndIf()
                 .AddIf(_tabThing == EnumRequestThing.Shape)
-                    .AddCellList<int>(listBounds, HandleCreateShapeCell, key: "list")
+                    .AddCellList<long>(listBounds, HandleCreateShapeCell, key: "list")
                 .EndIf()
                 .EndClip()
                 .AddVerticalScrollbar(HandleScroll, scrollbarBounds)
             .EndChildElements()
             .Compose();
+        _listElement = SingleComposer.GetCellList<long>("list");
 
         capi.ModLoader.GetModSystem<CoinageModSystem>().FetchAllCoinData(_tabThing, res =>
         {
@@ -84,7 +85,7 @@ internal class GuiCoinAdmin : GuiDialog
         _listElement.Bounds.CalcWorldBounds();
     }
 
-    private IGuiElementCell HandleCreateDesignCell(int id, ElementBounds bounds)
+    private IGuiElementCell HandleCreateDesignCell(long id, ElementBounds bounds)
     {
         return new GuiElementDesignDetailCell(capi, bounds, CollectibleUtils.GetCoinDesign(id), () =>
         {
@@ -92,7 +93,7 @@ internal class GuiCoinAdmin : GuiDialog
         });
     }
 
-    private IGuiElementCell HandleCreateShapeCell(int id, ElementBounds bounds)
+    private IGuiElementCell HandleCreateShapeCell(long id, ElementBounds bounds)
     {
         return new GuiElementDesignDetailCell(capi, bounds, CollectibleUtils.GetCoinDesign(id), () =>
         {

@@ -609,7 +609,7 @@ namespace Coinage
                 Thing = req.Thing
             };
 
-            if (req.Thing == EnumRequestThing.CoinDesign)
+            if (req.Thing == EnumRequestThing.Design)
             {
                 int count = CoinDesignDB.CountCoinDesigns();
                 var ids = CoinDesignDB.GetCoinDesignIds(0, count);

@@ -5,7 +5,7 @@ using Vintagestory.API.Common;
 
 namespace Coinage.Util;
 
-class CollectibleUtils {
+static class CollectibleUtils {
     // ReSharper disable once InconsistentNaming
     public const string CoinDesignAttributeKey = "coinType";
 
@@ -17,7 +17,7 @@ class CollectibleUtils {
     /// </summary>
     /// <param name="itemStack">The item stack containing a coin type identifier in its attributes.</param>
     /// <returns>The unique identifier of the coin type if it is present in the attributes; otherwise, null.</returns>
-    public static long? GetCoinDesignId(ItemStack itemStack) =>
+    public static long? GetCoinDesignId(this ItemStack itemStack) =>
         itemStack.Attributes.TryGetLong(CoinDesignAttributeKey);
 
     /// <summary>
@@ -32,7 +32,7 @@ class CollectibleUtils {
     /// </summary>
     /// <param name="itemStack">The item stack containing information about a coin type in its attributes.</param>
     /// <returns>The coin type if the attribute is present and valid; otherwise, null.</returns>
-    public static CoinDesign GetCoinDesign(ItemStack itemStack) {
+    public static CoinDesign GetCoinDesign(this ItemStack itemStack) {
         var id = GetCoinDesignId(itemStack);
         return id is not null ? GetCoinDesign(id.Value) : null;
     }
@@ -42,7 +42,7 @@ class CollectibleUtils {
     /// </summary>
     /// <param name="itemStack">The item stack containing a coin shape identifier in its attributes.</param>
     /// <returns>The unique identifier of the coin shape if it is present in the attributes; otherwise, null.</returns>
-    public static long? GetCoinShapeId(ItemStack itemStack) =>
+    public static long? GetCoinShapeId(this ItemStack itemStack) =>
         itemStack.Attributes.TryGetLong(CoinShapeAttributeKey);
 
     /// <summary>
@@ -57,7 +57,7 @@ class CollectibleUtils {
     /// </summary>
     /// <param name="itemStack">The item stack containing information about a coin shape in its attributes.</param>
     /// <returns>The coin shape if the attribute is present and valid; otherwise, null.</returns>
-    public static CoinShape GetCoinShape(ItemStack itemStack) {
+    public static CoinShape GetCoinShape(this ItemStack itemStack) {
         var id = GetCoinShapeId(itemStack);
         return id is not null ? GetCoinShape(id.Value) : null;
     }
@@ -100,7 +100,7 @@ class CollectibleUtils {
     /// <param name="onLoaded">The callback to invoke when both the coin shape and design are loaded.</param>
     /// <param name="onlyIfNotLoadedYet">Specifies whether to only invoke the callback if neither is loaded yet.</param>
     /// <returns>True if the coin shape or design (for coins) is not immediately loaded and a callback is registered; otherwise, false.</returns>
-    public static bool WaitUntilShapeAndDesignLoaded(ItemStack itemStack, Action onLoaded,
+    public static bool WaitUntilShapeAndDesignLoaded(this ItemStack itemStack, Action onLoaded,
             bool onlyIfNotLoadedYet = false) {
         CoinDesign coinDesign = GetCoinDesign(itemStack);
         CoinShape coinShape = GetCoinShape(itemStack);

@@ -17,7 +17,7 @@ public enum EnumCoinSize
 enum EnumDesignPreviewPosition
 {
     [ProtoEnum]
-    Top,
+    TopRight,
     [ProtoEnum]
     Center,
 }

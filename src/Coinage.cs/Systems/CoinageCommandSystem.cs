@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Coinage.Classes.Dialogs;
 using Coinage.Database;
 using Coinage.Util;
 using Vintagestory.API.Common;

@@ -16,7 +16,7 @@ namespace Coinage.Util;
 internal static class Polylabel
 {
   public static FastVec2f GetPolygonPolylabel(
-    IEnumerable<FastVec2f> points,
+    this IEnumerable<FastVec2f> points,
     float precision = 0.01f
   )
   {
