@@ -14,7 +14,7 @@ using Vintagestory.GameContent.Mechanics;
 
 namespace Vintagestory.Host;
 
-public class GameHost
+public partial class GameHost
 {
     readonly string _modFolder;
     readonly List<Action> _packets = [];
