@@ -67,7 +67,7 @@ public interface IRenderer : IDisposable
 
 public static class VertexFlags
 {
-    public const int ReflectiveBitsPos = 13;
+    public const int ReflectiveBitsPos = 12;
     public const int ReflectiveBitMask = 0b111 << ReflectiveBitsPos;
 
     public static int PackNormal(double x, double y, double z)
