@@ -47,7 +47,7 @@ class AutofeederPlanchetRenderer : IRenderer
 
         _scaleXZ = itemPlanchet.Attributes["coinPress"]["scaleXZ"].AsFloat(0f);
 
-        if (CollectibleUtils.WaitUntilShapeLoaded(_slot.Itemstack, UpdateMeshes)) return;
+        if (CollectibleUtils.WaitUntilShapeLoaded(_slot.Itemstack, UpdateMeshes, true)) return;
 
         var mesh = itemPlanchet.GenMesh(_slot, _capi.ItemTextureAtlas, _pos);
         mesh.Rotate(new Vec3f(0, 0, 0), GameMath.PIHALF, 0, 0);
