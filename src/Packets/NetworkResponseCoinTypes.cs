@@ -12,7 +12,7 @@ internal class NetworkResponseCoinTypes
     [ProtoMember(2)]
     public bool[]? FoundDesigns { get; set; }
 
-    [ProtoMember(3)]
+    [ProtoMember(3), NullWrappedValue]
     public CoinDesign[]? CoinDesigns { get; set; }
 
     [ProtoMember(4)]
@@ -21,6 +21,6 @@ internal class NetworkResponseCoinTypes
     [ProtoMember(5)]
     public bool[]? FoundShapes { get; set; }
 
-    [ProtoMember(6)]
+    [ProtoMember(6), NullWrappedValue]
     public CoinShape[]? CoinShapes { get; set; }
 }
