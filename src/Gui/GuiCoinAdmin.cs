@@ -21,7 +21,7 @@ internal class GuiCoinAdmin : GuiDialog
 
     private GuiTab[] Tabs => [
         new GuiTab { Name = LangUtils.Get("admindialog-tab-design"), Active = _tabThing == EnumRequestThing.Design },
-        new GuiTab { Name = LangUtils.Get("admindialog-tab-shape"), Active = _tabThing == EnumRequestThing.Shape }
+        new GuiTab { Name = LangUtils.Get("admindialog-tab-shape"), Active = _tabThing == EnumRequestThing.Shape, DataInt = 1 }
     ];
 
     private void ComposeGuis()
@@ -95,7 +95,7 @@ internal class GuiCoinAdmin : GuiDialog
 
     private IGuiElementCell HandleCreateShapeCell(long id, ElementBounds bounds)
     {
-        return new GuiElementDesignDetailCell(capi, bounds, CollectibleUtils.GetCoinDesign(id), () =>
+        return new GuiElementDesignDetailCell(capi, bounds, new() { Id = id, Name = CollectibleUtils.GetCoinShape(id)?.Name, VoxelMap = new ushort[16] }, () =>
         {
             Logger.Notification("AAA");
         });

@@ -135,6 +135,7 @@ namespace Coinage
                 .RegisterMessageType<NetworkResponseConfig>()
                 .RegisterMessageType<NetworkCreateCoinType>()
                 .RegisterMessageType<NetworkRequestAllData>()
+                .RegisterMessageType<NetworkOpenDialog>()
                 .RegisterMessageType<NetworkResponseAllData>();
 
             if (api.IsClientSide())
@@ -156,6 +157,7 @@ namespace Coinage
             _pendingCoinShapeRequests = [];
             _clientChannel.SetMessageHandler<NetworkResponseCoinTypes>(ClientHandleRecieveCoinType)
                 .SetMessageHandler<NetworkResponseConfig>(ClientHandleRecieveConfig)
+                .SetMessageHandler<NetworkOpenDialog>(_ => new GuiCoinAdmin(api).TryOpen())
                 .SetMessageHandler<NetworkResponseAllData>(ClientHandleRecieveAllData);
 
             api.Event.AfterActiveSlotChanged += HandleHotbarSlotChanged;

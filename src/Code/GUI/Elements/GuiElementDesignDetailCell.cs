@@ -44,7 +44,7 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
             ElementBounds listItemBounds,
             Database.Entities.CoinDesign design,
             Action onClick)
-        : base(capi, design.Name,CairoFont.WhiteMediumText(),
+        : base(capi, design?.Name ?? "",CairoFont.WhiteMediumText(),
             listItemBounds)
     {
         _onClick = onClick;
@@ -110,7 +110,7 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
 
     public void OnRenderInteractiveElements(ICoreClientAPI api, float dt)
     {
-        if (this.Initialized == false)
+        if (this.Initialized == false && _design != null)
         {
             Initialize();
         }
