@@ -20,6 +20,7 @@ public partial class GameHost
     readonly List<Action> _packets = [];
     public readonly ICoreServerAPI ServerApi = new();
     public readonly ICoreClientAPI ClientApi = new();
+    readonly ILogger _modLogger = new() { Prefix = "[coinage] " };
     public ModInfo ModInfo { get; private set; }
     public IServerPlayer ServerPlayer { get; private set; }
     public IClientPlayer ClientPlayer { get; private set; }
@@ -35,6 +36,7 @@ public partial class GameHost
             api.AssetsRoot = Path.Combine(modFolder, "assets");
             api.Logger.EntryAdded += line => Logged?.Invoke(line);
         }
+        _modLogger.EntryAdded += line => Logged?.Invoke(line);
         ClientApi.Shader.AssetsRoot = ClientApi.AssetsRoot;
         ServerApi.Logger.Prefix = "[Server] ";
         ClientApi.Logger.Prefix = "[Client] ";
@@ -77,7 +79,7 @@ public partial class GameHost
         api.RegisterBlockEntityBehaviorClass("Animatable", typeof(BEBehaviorAnimatable));
         api.RegisterBlockEntityBehaviorClass("MPConsumer", typeof(BEBehaviorMPConsumer));
         api.RegisterBlockEntityBehaviorClass("ShapeMaterialFromAttributes", typeof(BEBehaviorShapeMaterialFromAttributes));
-        var mod = new Mod { Info = ModInfo, Logger = api.Logger, SourcePath = _modFolder };
+        var mod = new Mod { Info = ModInfo, Logger = _modLogger, SourcePath = _modFolder };
         api.ModLoader.Systems.Add(new CharacterSystem());
         var systems = assembly.GetTypes()
             .Where(t => t.IsSubclassOf(typeof(ModSystem)) && !t.IsAbstract)
