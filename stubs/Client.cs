@@ -289,7 +289,7 @@ public class TesselationMetaData
 
 public class ITextureAtlasAPI
 {
-    public List<LoadedTexture> AtlasTextures = [];
+    public List<LoadedTexture> AtlasTextures = [new(null) { TextureId = 1 }];
     public TextureAtlasPosition[] Positions = [new() { atlasTextureId = 1, x2 = 1 / 16f, y2 = 1 / 16f }];
 }
 

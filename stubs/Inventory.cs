@@ -1,5 +1,6 @@
 // Stand-in for Vintage Story (the game can't be had here): slots and inventories that hold, move, merge, take out and store items.
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
@@ -131,9 +132,27 @@ namespace Vintagestory.API.Common
         ItemSlot[] Slots { get; }
     }
 
-    public class IInventoryNetworkUtil
+    public class IInventoryNetworkUtil(InventoryBase inventory)
     {
-        public object HandleClientPacket(IPlayer player, int packetid, byte[] data) => null;
+        public const int ActivateSlotPacketId = 1;
+
+        public Packet_Client ActivateSlot(IPlayer player, int slotId)
+        {
+            var hand = player.InventoryManager.ActiveHotbarSlot;
+            var slot = inventory[slotId];
+            if (hand.Empty)
+            {
+                slot.TryPutInto(player.Entity.World, hand, slot.StackSize);
+            }
+            else
+            {
+                hand.TryPutInto(player.Entity.World, slot, hand.StackSize);
+            }
+            return new Packet_Client { PacketId = ActivateSlotPacketId, Data = [(byte)slotId] };
+        }
+
+        public object HandleClientPacket(IPlayer player, int packetid, byte[] data) =>
+            packetid == ActivateSlotPacketId ? ActivateSlot(player, data[0]) : null;
     }
 
     public abstract class IInventory : IEnumerable<ItemSlot>
@@ -164,7 +183,7 @@ namespace Vintagestory.API.Common
         public GetAutoPullFromSlotDelegate OnGetAutoPullFromSlot;
         public GetAutoPushIntoSlotDelegate OnGetAutoPushIntoSlot;
         public Dictionary<string, float> PerishableFactorByFoodCategory;
-        public IInventoryNetworkUtil InvNetworkUtil { get; } = new();
+        public IInventoryNetworkUtil InvNetworkUtil { get; }
         public readonly HashSet<string> OpenedByPlayerGUIds = [];
 
         public event Action<int> SlotModified;
@@ -175,6 +194,7 @@ namespace Vintagestory.API.Common
         {
             InventoryID = inventoryID;
             Api = api;
+            InvNetworkUtil = new(this);
         }
 
         public virtual bool Empty => this.All(slot => slot.Empty);

@@ -323,7 +323,7 @@ public class GuiComposer : IDisposable
 
     public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null)
     {
-        return Add(new GuiElementItemSlotGrid(_capi, inventory, selectiveSlots, bounds), key);
+        return Add(new GuiElementItemSlotGrid(_capi, inventory, sendPacket, selectiveSlots, bounds), key);
     }
 
     private GuiComposer Add(GuiElement element, string key)

@@ -282,11 +282,21 @@ public class GuiElementCellList<T> : GuiElement
     }
 }
 
-public class GuiElementItemSlotGrid(ICoreClientAPI capi, IInventory inventory, int[] selectiveSlots, ElementBounds bounds) : GuiElement(capi, bounds)
+public class GuiElementItemSlotGrid(ICoreClientAPI capi, IInventory inventory, Action<object> sendPacket, int[] selectiveSlots, ElementBounds bounds) : GuiElement(capi, bounds)
 {
     public IInventory Inventory { get; } = inventory;
 
     public int[] SlotIds { get; } = selectiveSlots;
+
+    public override void OnMouseDown(ICoreClientAPI api, MouseEvent args)
+    {
+        if (IsPositionInside(args.X, args.Y))
+        {
+            args.Handled = true;
+            int index = (int)((args.X - Bounds.renderX) / (Bounds.fixedWidth / SlotIds.Length));
+            sendPacket(((InventoryBase)Inventory).InvNetworkUtil.ActivateSlot(api.World.Player, SlotIds[index]));
+        }
+    }
 
     public void OnGuiClosed(ICoreClientAPI api)
     {
