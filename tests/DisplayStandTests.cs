@@ -1,0 +1,45 @@
+using Coinage.BlockEntities;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Coinage.Tests;
+
+public class DisplayStandTests
+{
+    [Fact]
+    public void CoinGoesOnTheChosenSlotIsRenderedAndComesBack()
+    {
+        using var test = new TestHost();
+        var host = test.Host;
+        var pos = new BlockPos(0, 1, 0);
+        var stand = new ItemStack(host.ServerApi.World.GetBlock(new AssetLocation("coinage:displaystand")));
+        stand.Attributes.SetString("type", "small");
+        stand.Attributes.SetString("material", "birch");
+        host.PlaceBlock("coinage:displaystand", pos, stand);
+        host.GiveItem(0, "coinage:coin-copper-sm", 3, s =>
+        {
+            s.Attributes.SetLong("coinType", 1);
+            s.Attributes.SetLong("coinShape", -1);
+        });
+        var inventory = ((BEDisplayStand)host.ServerApi.World.BlockAccessor.GetBlockEntity(pos)).Inventory;
+
+        Assert.True(host.InteractBlock(pos, 2));
+
+        Assert.Equal(1, inventory[1].StackSize);
+        Assert.Equal(1, inventory.Count(s => !s.Empty));
+        var mesh = Assert.IsType<MultiTextureMeshRef>(host.ClientApi.Render.UploadedMeshes.Last()).Data;
+        var xs = Enumerable.Range(0, mesh.VerticesCount).Select(i => mesh.xyz[i * 3]).ToArray();
+        Assert.Equal(0.5f, (xs.Min() + xs.Max()) / 2, 3);
+        Assert.Equal(host.ClientPlayer.InventoryManager.ActiveHotbarSlot.Itemstack.GetName(), host.GetBlockInfo(pos, 2).Trim());
+        Assert.Contains("Empty", host.GetBlockInfo(pos, 3));
+        Assert.Matches("material-birch\\s+Coin slots: 3", host.GetBlockInfo(pos, 0));
+
+        host.SetActiveSlot(1);
+        Assert.True(host.InteractBlock(pos, 2));
+
+        Assert.True(inventory.Empty);
+        Assert.Equal(3, host.ServerPlayer.InventoryManager.Hotbar[0].StackSize);
+    }
+}
