@@ -348,4 +348,5 @@ public class GridRecipe : IRecipeBase
     public bool Shapeless;
     public GridRecipeIngredient Output;
     public JsonObject Attributes;
+    public string CopyAttributesFrom;
 }
