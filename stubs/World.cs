@@ -394,10 +394,11 @@ namespace Vintagestory.API.Common
     public class IAnimationManager
     {
         public readonly Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode = [];
+        public readonly Dictionary<string, AnimationMetaData> AnimationsByMetaCode = [];
 
         public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
 
-        public bool StartAnimation(string configCode) => StartAnimation(new AnimationMetaData { Code = configCode, Animation = configCode });
+        public bool StartAnimation(string configCode) => AnimationsByMetaCode.TryGetValue(configCode, out var animdata) && StartAnimation(animdata);
 
         public bool StartAnimation(AnimationMetaData animdata)
         {

@@ -167,6 +167,7 @@ public partial class GameHost
         SetupPlayer(ServerApi, ServerPlayer);
         SetupPlayer(ClientApi, ClientPlayer);
         ClientApi.World.Player = ClientPlayer;
+        DeclarePlayerAnimations();
         ServerPlayer.InventoryManager.Hotbar.SlotModified += slot => SyncSlot(ServerPlayer.InventoryManager.Hotbar, ClientPlayer.InventoryManager.Hotbar, slot);
         ServerPlayer.InventoryManager.Backpack.SlotModified += slot => SyncSlot(ServerPlayer.InventoryManager.Backpack, ClientPlayer.InventoryManager.Backpack, slot);
         foreach (var player in new IPlayer[] { ServerPlayer, ClientPlayer })
