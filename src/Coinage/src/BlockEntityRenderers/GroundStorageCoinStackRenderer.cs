@@ -123,7 +123,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 		var spacingY = coinStackSettings["offsetY"].AsFloat(0f);
 		var seed = groundStorage.Pos.GetHashCode();
 
-		if (CollectibleUtils.WaitUntilShapeAndDesignLoaded(stack, () => { PrepareMeshFor(groundStorage); })) return;
+		if (CollectibleUtils.WaitUntilShapeAndDesignLoaded(stack, () => { PrepareMeshFor(groundStorage); }, true)) return;
 
 		var thatCollectible = stack.Collectible;
 		var cms = thatCollectible as IContainedMeshSource;
