@@ -41,6 +41,17 @@ public class AdminPanelTests
     }
 
     [Fact]
+    public void EmptyDatabaseOpensAnEmptyPanel()
+    {
+        using var test = new TestHost();
+
+        test.Host.RunCommand("/coin admin");
+        test.Host.TickFor(500);
+
+        Assert.Empty(Cells(test.Host.ClientApi.Gui.OpenedGuis.OfType<GuiCoinAdmin>().Single()));
+    }
+
+    [Fact]
     public void PlayerWithoutControlserverGetsNoData()
     {
         using var test = new TestHost(privileges: Privilege.chat);

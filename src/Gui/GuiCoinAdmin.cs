@@ -62,7 +62,7 @@ internal class GuiCoinAdmin : GuiDialog
 
         capi.ModLoader.GetModSystem<CoinageModSystem>().FetchAllCoinData(_tabThing, res =>
         {
-            _listElement.ReloadCells(res.ThingIds);
+            _listElement.ReloadCells(res.ThingIds ?? []);
             _isLoading = false;
         });
     }
