@@ -370,8 +370,6 @@ public class IClientEventAPI : IEventAPI
     public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove((renderer, renderStage));
 
     public void TriggerAfterActiveSlotChanged(ActiveSlotChangeEventArgs args) => AfterActiveSlotChanged?.Invoke(args);
-
-    public bool TriggerReloadShader() => ReloadShader?.Invoke() ?? true;
 }
 
 public class IInputAPI

@@ -111,8 +111,6 @@ public class ILogger
     }
 
     public void Notification(string format, params object[] args) => Log("Notification", format, args);
-    public void Debug(string format, params object[] args) => Log("Debug", format, args);
-    public void Warning(string format, params object[] args) => Log("Warning", format, args);
     public void Error(string format, params object[] args) => Log("Error", format, args);
     public void Error(Exception e) => Log("Error", "{0}", [e]);
     public void Fatal(string format, params object[] args) => Log("Fatal", format, args);

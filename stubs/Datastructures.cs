@@ -23,7 +23,6 @@ public class ITreeAttribute : IEnumerable<KeyValuePair<string, object>>
     public long GetLong(string key, long defaultValue = 0) => TryGetLong(key) ?? defaultValue;
     public void SetLong(string key, long value) => _values[key] = value;
     public int GetInt(string key, int defaultValue = 0) => _values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-    public int? TryGetInt(string key) => _values.TryGetValue(key, out var v) && v is int i ? i : null;
     public void SetInt(string key, int value) => _values[key] = value;
     public float GetFloat(string key, float defaultValue = 0) => _values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
     public void SetFloat(string key, float value) => _values[key] = value;

@@ -86,10 +86,6 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class BlockEntityGeneric : BlockEntity
-    {
-    }
-
     public class CharacterSystem : ModSystem
     {
         public bool HasTrait(IPlayer player, string trait) =>

@@ -301,8 +301,6 @@ namespace Vintagestory.API.Common
             }
         }
 
-        public void MarkSlotDirty(int slotId) => this[slotId].MarkDirty();
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual object Open(IPlayer player)
         {

@@ -220,9 +220,7 @@ public enum EnumAxis
 
 public static class GameMath
 {
-    public const float PI = MathF.PI;
     public const float PIHALF = MathF.PI / 2;
-    public const float TWOPI = MathF.PI * 2;
     public const float DEG2RAD = MathF.PI / 180f;
     public const float RAD2DEG = 180f / MathF.PI;
 

@@ -421,7 +421,6 @@ namespace Vintagestory.API.Common
     {
         public IPlayer Player;
         public Vec3d CameraPos = new();
-        public string PlayerUID => Player?.PlayerUID;
 
         public override ItemSlot LeftHandItemSlot => Player.InventoryManager.OffhandHotbarSlot;
         public override ItemSlot RightHandItemSlot => Player.InventoryManager.ActiveHotbarSlot;
