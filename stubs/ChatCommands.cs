@@ -125,7 +125,7 @@ public class IChatCommand
         return this;
     }
 
-    public IChatCommand BeginSubCommand(string name) => Subcommands[name] = new IChatCommand(name, this) { Privilege = Privilege, PlayerRequired = PlayerRequired };
+    public IChatCommand BeginSubCommand(string name) => Subcommands[name] = new IChatCommand(name, this) { PlayerRequired = PlayerRequired };
 
     public IChatCommand EndSubCommand() => Parent;
 }
