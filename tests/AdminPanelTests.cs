@@ -3,6 +3,7 @@ using Coinage.Gui;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.Host;
 using Xunit;
 
 namespace Coinage.Tests;
@@ -12,32 +13,27 @@ public class AdminPanelTests
     static string[] Cells(GuiCoinAdmin panel) =>
         panel.SingleComposer.GetCellList<long>("list").elementCells.Cast<GuiElementTextBase>().Select(cell => cell.Text).ToArray();
 
-    static void PickTab(GuiCoinAdmin panel, int index, TestHost test)
-    {
-        panel.SingleComposer.Elements.OfType<GuiElementHorizontalTabs>().Single().SetValue(index, true);
-        test.Host.TickFor(500);
-    }
-
     [Fact]
-    public void AdminCommandOpensPanelListingEveryId()
+    public void AdminCommandOpensPanelListingEveryIdByNameAfterARestart()
     {
         using var test = new TestHost();
         test.Server.CreateCoinDesign(new CoinDesign { Name = "eagle", VoxelMap = new ushort[16] });
+        test.Server.CreateCoinDesign(new CoinDesign { Name = "owl", VoxelMap = new ushort[16] });
         test.Server.CreateCoinShape(new CoinShape { Name = "round", ShapePoints = [new(0, 0), new(8, 0), new(0, 8)] });
-        test.Server.CoinDesignDB.CreateCoinDesign(new CoinDesign { Name = "owl", VoxelMap = new ushort[16] });
-        test.Server.CoinShapeDB.CreateCoinShape(new CoinShape { Name = "oval", ShapePoints = [new(0, 0), new(9, 0), new(0, 9)] });
+        test.Server.CreateCoinShape(new CoinShape { Name = "oval", ShapePoints = [new(0, 0), new(9, 0), new(0, 9)] });
+        test.Stop();
 
-        Assert.Equal(EnumCommandStatus.Success, test.Host.RunCommand("/coin admin").Status);
-        test.Host.TickFor(500);
-        var panel = test.Host.ClientApi.Gui.OpenedGuis.OfType<GuiCoinAdmin>().Single();
-
-        Assert.Equal(["eagle", ""], Cells(panel));
-        PickTab(panel, 1, test);
-        Assert.Equal(["round", ""], Cells(panel));
-        PickTab(panel, 0, test);
+        var host = new GameHost(TestHost.ModFolder, test.DataPath);
+        host.Start();
+        host.JoinPlayer("Tester", Privilege.controlserver, Privilege.chat);
+        Assert.Equal(EnumCommandStatus.Success, host.RunCommand("/coin admin").Status);
+        host.TickFor(1000);
+        var panel = host.ClientApi.Gui.OpenedGuis.OfType<GuiCoinAdmin>().Single();
         Assert.Equal(["eagle", "owl"], Cells(panel));
-        PickTab(panel, 1, test);
+        panel.SingleComposer.Elements.OfType<GuiElementHorizontalTabs>().Single().SetValue(1, true);
+        host.TickFor(1000);
         Assert.Equal(["round", "oval"], Cells(panel));
+        host.Stop();
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Coinage.Classes.Enums;
+using Coinage.Database.Entities;
 using Coinage.Util;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -10,6 +11,7 @@ internal class GuiCoinAdmin : GuiDialog
 {
     private EnumRequestThing _tabThing;
     private GuiElementCellList<long> _listElement = null!;
+    private long[] _ids = [];
     private bool _isLoading;
 
     public override string ToggleKeyCombinationCode => "";
@@ -62,9 +64,36 @@ internal class GuiCoinAdmin : GuiDialog
 
         capi.ModLoader.GetModSystem<CoinageModSystem>().FetchAllCoinData(_tabThing, res =>
         {
-            _listElement.ReloadCells(res.ThingIds ?? []);
+            _ids = res.ThingIds ?? [];
+            _listElement.ReloadCells(_ids);
             _isLoading = false;
         });
+    }
+
+    public override void OnGuiOpened()
+    {
+        base.OnGuiOpened();
+        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinDesignLoaded += HandleDesignLoaded;
+        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinShapeLoaded += HandleShapeLoaded;
+    }
+
+    public override void OnGuiClosed()
+    {
+        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinDesignLoaded -= HandleDesignLoaded;
+        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinShapeLoaded -= HandleShapeLoaded;
+        base.OnGuiClosed();
+    }
+
+    private void HandleDesignLoaded(CoinDesign design) => ReloadLoadedCell(EnumRequestThing.Design, design.Id);
+
+    private void HandleShapeLoaded(CoinShape shape) => ReloadLoadedCell(EnumRequestThing.Shape, shape.Id);
+
+    private void ReloadLoadedCell(EnumRequestThing thing, long id)
+    {
+        if (_tabThing == thing && _ids.Contains(id))
+        {
+            _listElement.ReloadCells(_ids);
+        }
     }
 
     private void HandleTabClicked(int index)
