@@ -329,7 +329,7 @@ namespace Vintagestory.API.Common
             {
                 return false;
             }
-            var source = new DummySlot(itemstack);
+            var source = new DummySlot(itemstack.Clone());
             while (!source.Empty && GetBestSuitedSlot(source) is { } sink)
             {
                 if (source.TryPutInto(Player.Entity?.World, sink, source.StackSize) == 0)
@@ -337,12 +337,8 @@ namespace Vintagestory.API.Common
                     break;
                 }
             }
-            if (source.Empty)
-            {
-                return true;
-            }
             itemstack.StackSize = source.StackSize;
-            return false;
+            return source.Empty;
         }
     }
 }

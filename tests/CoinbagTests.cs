@@ -1,5 +1,8 @@
+using Coinage.BlockEntities;
 using Coinage.Systems;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.Host;
 using Xunit;
@@ -35,14 +38,41 @@ public class CoinbagTests
     }
 
     [Fact]
-    public void RetrieveOnlyBagRefusesPutsInSurvival()
+    public void RetrieveOnlyBagRefusesPutsInSurvivalEvenAfterLoading()
     {
         using var test = new TestHost();
-        test.Host.PlaceBlock("coinage:coinbag-retrieveonly", Pos);
-        var hand = GiveCoins(test.Host);
+        var host = test.Host;
+        host.PlaceBlock("coinage:coinbag-retrieveonly", Pos);
+        var hand = GiveCoins(host);
 
-        Assert.Equal(10, Interact(test.Host, true, true, hand));
-        Assert.Contains("Empty", test.Host.GetBlockInfo(Pos));
+        Assert.Equal(10, Interact(host, true, true, hand));
+        Assert.Contains("Empty", host.GetBlockInfo(Pos));
+        host.ServerPlayer.WorldData.CurrentGameMode = host.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative;
+        Assert.Equal(9, Interact(host, true, false, hand));
+        host.ServerPlayer.WorldData.CurrentGameMode = host.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Survival;
+        var bag = host.ServerApi.World.BlockAccessor.GetBlockEntity(Pos);
+        var tree = new TreeAttribute();
+        bag.ToTreeAttributes(tree);
+        bag.FromTreeAttributes(tree, host.ServerApi.World);
+        Assert.Equal(9, Interact(host, true, true, hand));
+        Assert.Equal(10, Interact(host, false, false, hand));
+    }
+
+    [Fact]
+    public void ClientBagFollowsAFillChangedOnTheServerAlone()
+    {
+        using var test = new TestHost();
+        var host = test.Host;
+        host.PlaceBlock("coinage:coinbag", Pos);
+        GiveCoins(host);
+        host.SetControls(sneak: true);
+
+        ((BECoinbag)host.ServerApi.World.BlockAccessor.GetBlockEntity(Pos)).OnBlockInteractStart(host.ServerPlayer, new BlockSelection { Position = Pos });
+        host.Tick();
+
+        var pool = new ITerrainMeshPool();
+        host.ClientApi.World.BlockAccessor.GetBlockEntity(Pos).OnTesselation(pool, host.ClientApi.Tesselator);
+        Assert.Equal(5 / 16f, Enumerable.Range(0, pool.Meshes[0].VerticesCount).Max(i => pool.Meshes[0].xyz[i * 3 + 1]), 3);
     }
 
     static ItemSlot GiveCoins(GameHost host)

@@ -18,7 +18,7 @@ public class DisplayStandTests
         stand.Attributes.SetString("type", "small");
         stand.Attributes.SetString("material", "birch");
         host.PlaceBlock("coinage:displaystand", pos, stand);
-        host.GiveItem(0, "coinage:coin-copper-sm", 3, s =>
+        host.GiveItem(0, "coinage:coin-copper-sm", 1, s =>
         {
             s.Attributes.SetLong("coinType", 1);
             s.Attributes.SetLong("coinShape", -1);
@@ -32,14 +32,19 @@ public class DisplayStandTests
         var mesh = Assert.IsType<MultiTextureMeshRef>(host.ClientApi.Render.UploadedMeshes.Last()).Data;
         var xs = Enumerable.Range(0, mesh.VerticesCount).Select(i => mesh.xyz[i * 3]).ToArray();
         Assert.Equal(0.5f, (xs.Min() + xs.Max()) / 2, 3);
-        Assert.Equal(host.ClientPlayer.InventoryManager.ActiveHotbarSlot.Itemstack.GetName(), host.GetBlockInfo(pos, 2).Trim());
+        Assert.Equal(inventory[1].Itemstack.GetName(), host.GetBlockInfo(pos, 2).Trim());
         Assert.Contains("Empty", host.GetBlockInfo(pos, 3));
-        Assert.Matches("material-birch\\s+Coin slots: 3", host.GetBlockInfo(pos, 0));
+        Assert.Matches("Material: Birch\\s+Coin slots: 3", host.GetBlockInfo(pos, 0));
 
-        host.SetActiveSlot(1);
         Assert.True(host.InteractBlock(pos, 2));
 
         Assert.True(inventory.Empty);
-        Assert.Equal(3, host.ServerPlayer.InventoryManager.Hotbar[0].StackSize);
+        Assert.Equal(1, host.ServerPlayer.InventoryManager.Hotbar.Sum(s => s.StackSize));
+        Assert.Empty(host.ServerApi.World.LoadedEntities);
+
+        int uploaded = host.ClientApi.Render.UploadedMeshes.Count;
+        ((BEDisplayStand)host.ServerApi.World.BlockAccessor.GetBlockEntity(pos)).OnInteract(host.ServerPlayer, new BlockSelection { Position = pos, SelectionBoxIndex = 2 });
+        host.Tick();
+        Assert.Equal(uploaded + 1, host.ClientApi.Render.UploadedMeshes.Count);
     }
 }

@@ -194,6 +194,7 @@ internal class BEDisplayStand : BlockEntityContainer
     public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
     {
         base.FromTreeAttributes(tree, worldForResolving);
+        if (Api is not null && Api.IsClientSide()) CoinageModSystem.StaticSelf?.DisplayShelfCoinRenderer.UpdateStorage(this);
     }
 
     public override void GetBlockInfo(IPlayer forPlayer, StringBuilder sb)

@@ -56,6 +56,7 @@ public partial class GameHost
         {
             Lang.Load(ModInfo.ModID, JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(lang)));
         }
+        Lang.Load("game", new() { ["Empty"] = "Empty", ["material-copper"] = "Copper", ["material-silver"] = "Silver", ["material-gold"] = "Gold", ["material-oak"] = "Oak", ["material-birch"] = "Birch" });
         StartSide(ServerApi, assembly);
         StartSide(ClientApi, assembly);
     }

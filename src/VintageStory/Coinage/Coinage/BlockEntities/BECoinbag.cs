@@ -70,6 +70,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
 
         ItemSlot bestslot = _inventory.FirstNonEmptySlot;
         ItemSlot hotbarslot = byPlayer.InventoryManager.ActiveHotbarSlot;
+        _inventory.Open(byPlayer);
 
         if (sneak && bestslot != null)
         {
@@ -123,6 +124,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
             hotbarslot.MarkDirty();
             MarkDirty(true);
         }
+        _inventory.Close(byPlayer);
         return true;
     }
 
@@ -210,9 +212,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
 
     public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
     {
-        BlockCoinbag coinbag = (worldForResolving.GetBlock(new AssetLocation("coinage", "coinbag")) as BlockCoinbag)!;
-
-        InitInventory(coinbag, Api);
+        InitInventory(Block, Api);
 
         if (Api is not null)
         {
@@ -221,6 +221,10 @@ public class BECoinbag : BlockEntityContainer, IRotatable
 
         SetMeshAngle(tree.GetFloat("meshAngle"));
         base.FromTreeAttributes(tree, worldForResolving);
+        if (_capi is not null)
+        {
+            UpdateMesh();
+        }
     }
 
     public override void ToTreeAttributes(ITreeAttribute tree)
