@@ -73,14 +73,16 @@ internal class GuiCoinAdmin : GuiDialog
     public override void OnGuiOpened()
     {
         base.OnGuiOpened();
-        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinDesignLoaded += HandleDesignLoaded;
-        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinShapeLoaded += HandleShapeLoaded;
+        CoinageModSystem modSystem = capi.ModLoader.GetModSystem<CoinageModSystem>();
+        modSystem.OnCoinDesignLoaded += HandleDesignLoaded;
+        modSystem.OnCoinShapeLoaded += HandleShapeLoaded;
     }
 
     public override void OnGuiClosed()
     {
-        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinDesignLoaded -= HandleDesignLoaded;
-        capi.ModLoader.GetModSystem<CoinageModSystem>().OnCoinShapeLoaded -= HandleShapeLoaded;
+        CoinageModSystem modSystem = capi.ModLoader.GetModSystem<CoinageModSystem>();
+        modSystem.OnCoinDesignLoaded -= HandleDesignLoaded;
+        modSystem.OnCoinShapeLoaded -= HandleShapeLoaded;
         base.OnGuiClosed();
     }
 
