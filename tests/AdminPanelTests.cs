@@ -37,6 +37,25 @@ public class AdminPanelTests
     }
 
     [Fact]
+    public void LongListScrollsToItsLastCell()
+    {
+        using var test = new TestHost();
+        for (int i = 0; i < 12; i++)
+        {
+            test.Server.CreateCoinDesign(new CoinDesign { Name = "design" + i, VoxelMap = new ushort[16] });
+        }
+
+        test.Host.RunCommand("/coin admin");
+        test.Host.TickFor(500);
+        var panel = test.Host.ClientApi.Gui.OpenedGuis.OfType<GuiCoinAdmin>().Single();
+        panel.SingleComposer.GetScrollbar("scrollbar").ScrollToBottom();
+
+        var list = panel.SingleComposer.GetCellList<long>("list");
+        var last = list.elementCells.Last().Bounds;
+        Assert.Equal(300, list.Bounds.fixedY + last.fixedY + last.OuterHeight + 5, 3);
+    }
+
+    [Fact]
     public void EmptyDatabaseOpensAnEmptyPanel()
     {
         using var test = new TestHost();

@@ -46,5 +46,12 @@ public class DisplayStandTests
         ((BEDisplayStand)host.ServerApi.World.BlockAccessor.GetBlockEntity(pos)).OnInteract(host.ServerPlayer, new BlockSelection { Position = pos, SelectionBoxIndex = 2 });
         host.Tick();
         Assert.Equal(uploaded + 1, host.ClientApi.Render.UploadedMeshes.Count);
+
+        var log = new List<string>();
+        host.Logged += log.Add;
+        host.GiveItem(0, "coinage:planchet-copper-sm");
+        Assert.True(host.InteractBlock(pos, 2));
+        Assert.Equal("coinage:planchet-copper-sm", inventory[2].Itemstack.Collectible.Code.ToString());
+        Assert.Contains(log, line => line.EndsWith("Put 1x coinage:planchet-copper-sm into DisplayStand slotid 2 at 0, 1, 0."));
     }
 }

@@ -26,7 +26,12 @@ public class PreviewHudTests
         test.Host.SetActiveSlot(0);
         var hud = Assert.Single(test.Host.ClientApi.Gui.OpenedGuis.OfType<HudElementPreviewBox>());
         Assert.Equal((x, y), ((int)hud.SingleComposer.Bounds.renderX, (int)hud.SingleComposer.Bounds.renderY));
+        test.Host.SetActiveSlot(2);
+        Assert.Single(test.Host.ClientApi.Gui.OpenedGuis);
         test.Host.SetActiveSlot(1);
+        Assert.Empty(test.Host.ClientApi.Gui.OpenedGuis);
+        test.Host.SetActiveSlot(2);
+        test.Host.SetActiveSlot(3);
         Assert.Empty(test.Host.ClientApi.Gui.OpenedGuis);
 
         test.Host.SetActiveSlot(2);

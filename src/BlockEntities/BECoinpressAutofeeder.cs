@@ -153,11 +153,12 @@ internal class BECoinpressAutofeeder : BlockEntityContainer
         }
         else
         {
-            Api.Event.RegisterCallback(
+            _stampCallbackId = Api.Event.RegisterCallback(
                 (b) =>
                 {
                     InsertPlanchetIntoPress();
                     StartOrUpdateCoinpress();
+                    UnregisterStampCallback();
                 },
                 Coinpress.CanScrew ? 1500 : 0
             );

@@ -128,10 +128,9 @@ internal class BEDisplayStand : BlockEntityContainer
         }
         else
         {
-            if (isShapeableItem && TryPut(hotSlot, blockSel))
+            if (isShapeableItem && TryPut(hotSlot, blockSel, out int inSlotId))
             {
                 Api.World.PlaySoundAt(new AssetLocation("sounds/player/build"), byPlayer.Entity, byPlayer, 1f);
-                int inSlotId = blockSel.SelectionBoxIndex - SelBoxOffset;
                 Api.World.Logger.Audit("{0} Put 1x {1} into DisplayStand slotid {2} at {3}.",
                     byPlayer.PlayerName,
                     _inv[inSlotId].Itemstack.Collectible.Code,
@@ -146,15 +145,16 @@ internal class BEDisplayStand : BlockEntityContainer
         return false;
     }
 
-    private bool TryPut(ItemSlot slot, BlockSelection blockSel)
+    private bool TryPut(ItemSlot slot, BlockSelection blockSel, out int slotId)
     {
+        slotId = -1;
         int n = blockSel.SelectionBoxIndex - SelBoxOffset;
         if (n < 0 || n >= _inv.Count) return false;
-        if (n > UsableSlots) return false;
+        if (n >= UsableSlots) return false;
         // Put in first possible open slot, starting from the selected one
         for (int i = 0; i < _inv.Count; i++)
         {
-            int slotId = (n + i) % _inv.Count;
+            slotId = (n + i) % _inv.Count;
             if (_inv[slotId].Empty && _inv[slotId].MaxSlotStackSize > 0)
             {
                 int moved = slot.TryPutInto(Api.World, _inv[slotId], 1);

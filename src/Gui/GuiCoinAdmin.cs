@@ -12,7 +12,7 @@ internal class GuiCoinAdmin : GuiDialog
     private EnumRequestThing _tabThing;
     private GuiElementCellList<long> _listElement = null!;
     private long[] _ids = [];
-    private bool _isLoading;
+    private bool _isLoading = true;
 
     public override string ToggleKeyCombinationCode => "";
 
@@ -57,7 +57,7 @@ internal class GuiCoinAdmin : GuiDialog
                     .AddCellList<long>(listBounds, HandleCreateShapeCell, key: "list")
                 .EndIf()
                 .EndClip()
-                .AddVerticalScrollbar(HandleScroll, scrollbarBounds)
+                .AddVerticalScrollbar(HandleScroll, scrollbarBounds, "scrollbar")
             .EndChildElements()
             .Compose();
         _listElement = SingleComposer.GetCellList<long>("list");
@@ -66,6 +66,7 @@ internal class GuiCoinAdmin : GuiDialog
         {
             _ids = res.ThingIds ?? [];
             _listElement.ReloadCells(_ids);
+            SingleComposer.GetScrollbar("scrollbar").SetHeights((float)derpBounds.fixedHeight, (float)_listElement.Bounds.fixedHeight);
             _isLoading = false;
         });
     }

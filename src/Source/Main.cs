@@ -219,13 +219,15 @@ namespace Coinage
                 Logger.Error(ex);
             }
 
-            if (stack == null || Config == null)
+            if (Config == null)
             {
                 return;
             }
 
             if (stack?.Collectible is ItemPunch && stack.GetCoinShapeId() != null)
             {
+                _punchShapeHud?.TryClose();
+                _punchShapeHud?.Dispose();
                 _punchShapeHud = new HudElementPunchShape(_api as ICoreClientAPI);
                 _punchShapeHud.TryOpen();
                 _punchShapeHud.SetShape(stack.GetCoinShape());
@@ -240,6 +242,8 @@ namespace Coinage
 
             if (stack?.Collectible is ItemTrussell && stack.GetCoinDesignId() != null)
             {
+                _trussellDesignHud?.TryClose();
+                _trussellDesignHud?.Dispose();
                 _trussellDesignHud = new HudElementTrussellDesign(_api as ICoreClientAPI);
                 _trussellDesignHud.TryOpen();
                 _trussellDesignHud.SetDesign(stack.GetCoinDesign(), true);
@@ -498,9 +502,9 @@ namespace Coinage
                 return design;
             }
 
-            if (_pendingCoinDesignRequests.TryAdd(id, 1))
+            if (_pendingCoinDesignRequests.TryAdd(id, 1) && !SendBatchCoinTypeRequests(id, "design", _coinDesignRequestGroups))
             {
-                SendBatchCoinTypeRequests(id, "design", _coinDesignRequestGroups);
+                _pendingCoinDesignRequests.TryRemove(id, out _);
             }
             return null;
         }
@@ -530,18 +534,18 @@ namespace Coinage
                 return shape;
             }
 
-            if (_pendingCoinShapeRequests.TryAdd(id, 1))
+            if (_pendingCoinShapeRequests.TryAdd(id, 1) && !SendBatchCoinTypeRequests(id, "shape", _coinShapeRequestGroups))
             {
-                SendBatchCoinTypeRequests(id, "shape", _coinShapeRequestGroups);
+                _pendingCoinShapeRequests.TryRemove(id, out _);
             }
             return null;
         }
 
-        private void SendBatchCoinTypeRequests(long id, string resourceName, IDictionary<long, byte> dict)
+        private bool SendBatchCoinTypeRequests(long id, string resourceName, IDictionary<long, byte> dict)
         {
             if ((_api as ICoreClientAPI).IsGamePaused)
             {
-                return;
+                return false;
             }
 
             if (dict.TryAdd(id, (byte)1))
@@ -557,17 +561,19 @@ namespace Coinage
                     _pendingRequestTimer = _api.Event.RegisterCallback((dt) =>
                     {
                         Logger.Notification($"Requesting coins {string.Join(", ", _coinDesignRequestGroups.Keys)} and shapes {string.Join(", ", _coinShapeRequestGroups.Keys)} from server");
-                        channel.SendPacket(new NetworkRequestCoinTypes()
+                        var request = new NetworkRequestCoinTypes()
                         {
                             CoinDesignIds = _coinDesignRequestGroups.Keys.ToArray(),
                             CoinShapeIds = _coinShapeRequestGroups.Keys.ToArray()
-                        });
-                        _coinDesignRequestGroups.Clear();
-                        _coinShapeRequestGroups.Clear();
+                        };
+                        channel.SendPacket(request);
+                        Array.ForEach(request.CoinDesignIds, sentId => _coinDesignRequestGroups.TryRemove(sentId, out _));
+                        Array.ForEach(request.CoinShapeIds, sentId => _coinShapeRequestGroups.TryRemove(sentId, out _));
                         _pendingRequestTimer = 0;
                     }, 300);
                 }, "batch-coin-request");
             }
+            return true;
         }
 
         public void FetchAllCoinData(EnumRequestThing thingToRequest, Action<NetworkResponseAllData> onResponse)

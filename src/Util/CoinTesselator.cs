@@ -253,8 +253,8 @@ class CoinTesselator {
 
                 var u1 = Math.Clamp(fromX / 1f, 3, 13);
                 var v1 = Math.Clamp(fromY / 1f, 3, 13);
-                var u2 = Math.Clamp(toX   / 1f, 3, 13) * (3f/4f);
-                var v2 = Math.Clamp(toY   / 1f, 3, 13) * (3f/4f);
+                var u2 = Math.Clamp(toX   / 1f, 3, 13);
+                var v2 = Math.Clamp(toY   / 1f, 3, 13);
 
                 for (int i = 0; i < 6; i++) {
                     var axis = axes[i];

@@ -318,7 +318,7 @@ public class GuiComposer : IDisposable
 
     public GuiComposer AddVerticalScrollbar(Action<float> onNewScrollbarValue, ElementBounds bounds, string key = null)
     {
-        return Add(new GuiElementScrollbar(_capi, bounds), key);
+        return Add(new GuiElementScrollbar(_capi, onNewScrollbarValue, bounds), key);
     }
 
     public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null)
@@ -390,6 +390,11 @@ public class GuiComposer : IDisposable
     public GuiElementItemSlotGrid GetSlotGrid(string key)
     {
         return (GuiElementItemSlotGrid)GetElement(key);
+    }
+
+    public GuiElementScrollbar GetScrollbar(string key)
+    {
+        return (GuiElementScrollbar)GetElement(key);
     }
 
     public GuiElementCellList<T> GetCellList<T>(string key)

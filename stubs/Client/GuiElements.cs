@@ -88,7 +88,22 @@ public class GuiElementInset(ICoreClientAPI capi, ElementBounds bounds) : GuiEle
 
 public class GuiElementClip(ICoreClientAPI capi, ElementBounds bounds) : GuiElement(capi, bounds);
 
-public class GuiElementScrollbar(ICoreClientAPI capi, ElementBounds bounds) : GuiElement(capi, bounds);
+public class GuiElementScrollbar(ICoreClientAPI capi, Action<float> onNewScrollbarValue, ElementBounds bounds) : GuiElement(capi, bounds)
+{
+    private float _visibleHeight;
+    private float _totalHeight;
+
+    public void SetHeights(float visibleHeight, float totalHeight)
+    {
+        _visibleHeight = visibleHeight;
+        _totalHeight = totalHeight;
+    }
+
+    public void ScrollToBottom()
+    {
+        onNewScrollbarValue(Math.Max(0, _totalHeight - _visibleHeight));
+    }
+}
 
 public class GuiElementStaticText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : GuiElementTextBase(capi, text, font, bounds);
 
@@ -255,6 +270,8 @@ public class GuiElementCellList<T> : GuiElement
             elementCells.Add(cell);
             y += cell.Bounds.OuterHeight + CellSpacing;
         }
+
+        Bounds.fixedHeight = y;
     }
 
     public override void RenderInteractiveElements(float deltaTime)

@@ -34,7 +34,7 @@ internal static class InventoryExtensions
             return slot.TryPutInto(world, targetSlot, quantity);
         }
 
-        world.SpawnItemEntity(slot.TakeOutWhole(), pos, velocity);
+        world.SpawnItemEntity(slot.TakeOut(quantity), pos, velocity);
         slot.MarkDirty();
         return quantity;
     }

@@ -430,7 +430,7 @@ internal class BECoinpress : BlockEntityContainer
 			packet.AnimationSpeed = AnimationSpeed;
 
 		// Set animation metadata
-		_compressAnimMeta.AnimationSpeed = packet.AnimationSpeed * AnimationSpeed;
+		_compressAnimMeta.AnimationSpeed = packet.AnimationSpeed;
 
 		// Perform server-side effects
 		switch (packetId)

@@ -176,6 +176,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 
 			_capi.Event.EnqueueMainThreadTask(() =>
 			{
+				if (!_renderData.TryGetValue(groundStorage.Pos, out var registered) || registered.Storage != groundStorage) return;
 				var meshRef = _capi.Render.UploadMesh(coinMesh);
 				var entry = new RenderData
 				{
@@ -229,7 +230,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			var varZ = GetVariation(MAX_HORIZONTAL_OFFSET);
 			var varY = GetVariation(MAX_VERTICAL_OFFSET);
 
-			var ticksAngle = rnd.Next(0, 3);
+			var ticksAngle = rnd.Next(0, 4);
 			var chance = rnd.NextSingle();
 			var chance2 = rnd.NextSingle();
 

@@ -56,6 +56,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
     public override void OnBlockPlaced(ItemStack? byItemStack = null)
     {
         InitInventory(Block, Api);
+        if (Api.IsServerSide()) _inventory.SlotModified += Inventory_SlotModified;
         Inventory.LateInitialize(InventoryClassName + "-" + Pos.X.ToString() + "/" + Pos.Y.ToString() + "/" + Pos.Z.ToString(), Api);
         Inventory.ResolveBlocksOrItems();
         MarkDirty(false);
