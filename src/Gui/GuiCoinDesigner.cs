@@ -226,7 +226,7 @@ internal class GuiCoinDesigner : GuiDialog
         {
             _mouseX = args.X;
             _mouseY = args.Y;
-            _canvas.Redraw();
+            if (_mouseIsDown) _canvas.Redraw();
 
             if (_mouseIsDown && !_swipedPositions[_hoverIndexes.X, _hoverIndexes.Y])
             {
