@@ -313,21 +313,21 @@ namespace Coinage
                 Logger.Notification($"Received coin shapes {string.Join(", ", loadedShapeIds)} from server");
 
                 List<long> addedIds = [];
-				for (int i = 0; i < response.CoinShapes.Length; i++)
-				{
-				    if (response.FoundShapes[i])
-				    {
-				        var shape = response.CoinShapes[i];
+                for (int i = 0; i < response.CoinShapes.Length; i++)
+                {
+                    if (response.FoundShapes[i])
+                    {
+                        var shape = response.CoinShapes[i];
 
-				        if (_coinShapes.TryAdd(shape.Id, shape))
-				        {
-				            addedIds.Add(shape.Id);
-				        }
-				    }
-				    else
-				    {
-				        Logger.Error($"Coin shape not found: {response.CoinShapeIds[i]}");
-				    }
+                        if (_coinShapes.TryAdd(shape.Id, shape))
+                        {
+                            addedIds.Add(shape.Id);
+                        }
+                    }
+                    else
+                    {
+                        Logger.Error($"Coin shape not found: {response.CoinShapeIds[i]}");
+                    }
 
                     OnCoinShapeLoaded?.Invoke(response.CoinShapes[i] ?? LegacyCoinShapes.GetLegacyCoinShape(-5));
                     _pendingCoinShapeRequests.TryRemove(response.CoinShapeIds[i], out _);
