@@ -73,7 +73,7 @@ namespace Coinage
         {
             Id = -1,
             Name = "Coin Not Found",
-            VoxelMap = new ushort[16]
+            VoxelMap = new ushort[Constants.GridSquaresMax]
         };
 
         HudElementPunchShape _punchShapeHud;
@@ -129,7 +129,7 @@ namespace Coinage
             api.RegisterItemClass("planchet", typeof(ItemPlanchet));
             api.RegisterItemClass("punch", typeof(ItemPunch));
 
-            var channel = api.Network.RegisterChannel("coinage_network")
+            var channel = api.Network.RegisterChannel(Constants.ModNetwork)
                 .RegisterMessageType<NetworkRequestCoinTypes>()
                 .RegisterMessageType<NetworkResponseCoinTypes>()
                 .RegisterMessageType<NetworkResponseConfig>()
@@ -181,8 +181,8 @@ namespace Coinage
                 .SetMessageHandler<NetworkCreateCoinType>(ServerHandleCreateCoinType)
                 .SetMessageHandler<NetworkRequestAllData>(ServerHandleRequestAllData);
             InitDatabases();
-            _config = api.LoadModConfig<Config>("coinage.json") ?? new Config();
-            api.StoreModConfig(_config, "coinage.json");
+            _config = api.LoadModConfig<Config>(Constants.ConfigFileName) ?? new Config();
+            api.StoreModConfig(_config, Constants.ConfigFileName);
             api.Event.PlayerNowPlaying += (player) =>
             {
                 _serverChannel.SendPacket(new NetworkResponseConfig() { Config = _config }, player);
@@ -193,7 +193,7 @@ namespace Coinage
         {
             ICoreClientAPI capi = _api as ICoreClientAPI;
             var instancedCoinProgram = capi.Shader.NewShaderProgram();
-            instancedCoinProgram.AssetDomain = "coinage";
+            instancedCoinProgram.AssetDomain = Constants.ModDomain;
             instancedCoinProgram.VertexShader = capi.Shader.NewShader(EnumShaderType.VertexShader);
             instancedCoinProgram.FragmentShader = capi.Shader.NewShader(EnumShaderType.FragmentShader);
 
@@ -430,7 +430,7 @@ namespace Coinage
                 ItemSlot slot = fromPlayer.InventoryManager.ActiveHotbarSlot;
                 if (slot?.Itemstack?.Item is ItemTrussell && slot.Itemstack.GetCoinDesignId() is null)
                 {
-                    slot.Itemstack.Attributes.SetLong("coinType", design.Id);
+                    slot.Itemstack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, design.Id);
                     slot.MarkDirty();
                 }
                 else if (!fromPlayer.InventoryManager.Find((ItemSlot s) =>
@@ -438,14 +438,14 @@ namespace Coinage
                     bool found = s.Itemstack?.Item is ItemTrussell && s.Itemstack.GetCoinDesignId() is null;
                     if (found)
                     {
-                        s.Itemstack.Attributes.SetLong("coinType", design.Id);
+                        s.Itemstack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, design.Id);
                         s.MarkDirty();
                     }
                     return found;
                 }))
                 {
                     ItemStack stack = new ItemStack(_api.World.Items.First(item => item.FirstCodePart() == "trussell"));
-                    stack.Attributes.SetLong("coinType", design.Id);
+                    stack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, design.Id);
                     fromPlayer.InventoryManager.TryGiveItemstack(stack, true);
                 }
             }
@@ -456,7 +456,7 @@ namespace Coinage
                 ItemSlot slot = fromPlayer.InventoryManager.ActiveHotbarSlot;
                 if (slot?.Itemstack?.Item is ItemPunch && slot.Itemstack.GetCoinShapeId() is null)
                 {
-                    slot.Itemstack.Attributes.SetLong("coinShape", shape.Id);
+                    slot.Itemstack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
                     slot.MarkDirty();
                 }
                 else if (!fromPlayer.InventoryManager.Find((ItemSlot s) =>
@@ -464,14 +464,14 @@ namespace Coinage
                     bool found = s.Itemstack?.Item is ItemPunch && s.Itemstack.GetCoinShapeId() is null;
                     if (found)
                     {
-                        s.Itemstack.Attributes.SetLong("coinShape", shape.Id);
+                        s.Itemstack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
                         s.MarkDirty();
                     }
                     return found;
                 }))
                 {
                     ItemStack stack = new ItemStack(_api.World.Items.First(item => item.FirstCodePart() == "punch"));
-                    stack.Attributes.SetLong("coinShape", shape.Id);
+                    stack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
                     fromPlayer.InventoryManager.TryGiveItemstack(stack, true);
                 }
             }
@@ -550,7 +550,7 @@ namespace Coinage
 
             if (dict.TryAdd(id, (byte)1))
             {
-                var channel = (_api.Network.GetChannel("coinage_network") as IClientNetworkChannel);
+                var channel = (_api.Network.GetChannel(Constants.ModNetwork) as IClientNetworkChannel);
                 Logger.Notification($"Adding {resourceName} {id} to server request batch");
                 _api.Event.EnqueueMainThreadTask(() =>
                 {
@@ -703,7 +703,7 @@ namespace Coinage
             {
                 CoinDesignDB?.Compact();
                 CoinShapeDB?.Compact();
-                _api.StoreModConfig(_config, "coinage.json");
+                _api.StoreModConfig(_config, Constants.ConfigFileName);
             }
             if (_api.IsClientSide())
             {

@@ -196,8 +196,8 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
                     long coinShapeId = PlanchetSlot.Itemstack.GetCoinShapeId().Value;
                     ItemStack coin = new(Api.World.GetItem(PlanchetSlot.Itemstack.Item.CodeWithPart("coin", 0)), 1);
                     PlanchetSlot.TakeOut(1);
-                    coin.Attributes.SetLong("coinType", coinDesignId);
-                    coin.Attributes.SetLong("coinShape", coinShapeId);
+                    coin.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinDesignId);
+                    coin.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, coinShapeId);
 
                     Api.World.SpawnItemEntity(coin, Pos.ToVec3d().AddCopy(new Vec3d(0.5, 0.5, 0.5)), motion);
 
@@ -205,7 +205,7 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
                 }
                 else if (CanMakeTrussell)
                 {
-                    PlanchetSlot.Itemstack.Attributes.SetLong("coinType", coinDesignId);
+                    PlanchetSlot.Itemstack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinDesignId);
                     Api.World.PlaySoundAt(new AssetLocation("sounds/effect/anvilmergehit"), Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, true, 32, 0.75f);
                 }
 

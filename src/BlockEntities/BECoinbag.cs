@@ -132,7 +132,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
     protected void AfterMovedItems(IPlayer byPlayer)
     {
         _capi?.World.Player.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
-        Api.World.PlaySoundAt(new AssetLocation("coinage", "sounds/coindrop"), byPlayer.Entity, byPlayer, true, 16, 0.75f);
+        Api.World.PlaySoundAt(new AssetLocation(Constants.ModDomain, "sounds/coindrop"), byPlayer.Entity, byPlayer, true, 16, 0.75f);
     }
 
     protected virtual void InitInventory(Block block, ICoreAPI api)
@@ -168,7 +168,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
     {
         _bagMesh = _capi.ModLoader.GetModSystem<CoinageMeshCacheSystem>().GetOrCreateMesh(GetCacheKey(), (key) =>
         {
-            Shape shape = Shape.TryGet(_capi, new AssetLocation("coinage", "shapes/block/coinbag/" + key + ".json"));
+            Shape shape = Shape.TryGet(_capi, new AssetLocation(Constants.ModDomain, "shapes/block/coinbag/" + key + ".json"));
             if (shape is null)
             {
                 return null;
@@ -303,7 +303,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
     public void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis)
     {
         float angle = tree.GetFloat("meshAngle");
-        angle -= (float)degreeRotation * ((float)Math.PI / 180f);
+        angle -= degreeRotation * GameMath.DEG2RAD;
 
         SetMeshAngle(angle);
         tree.SetFloat("meshAngle", angle);

@@ -302,8 +302,8 @@ internal class BECoinpress : BlockEntityContainer
 		
 		// Coin output
 		var coinItemStack = new ItemStack(world.GetItem(usedPlanchet.Collectible.CodeWithPart("coin", 0)));
-		coinItemStack.Attributes.SetLong("coinShape", usedPlanchet.GetCoinShapeId().Value);
-		coinItemStack.Attributes.SetLong("coinType", coinId);
+		coinItemStack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, usedPlanchet.GetCoinShapeId().Value);
+		coinItemStack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinId);
 		
 		SpawnCoinInBestSpot(byPlayer, coinItemStack);
 		

@@ -55,7 +55,7 @@ internal class BECoinpressAutofeeder : BlockEntityContainer
 
         if (api.IsClientSide())
         {
-            var shape = Shape.TryGet(api, new AssetLocation("coinage", "shapes/block/autofeeder/belts.json"));
+            var shape = Shape.TryGet(api, new AssetLocation(Constants.ModDomain, "shapes/block/autofeeder/belts.json"));
             var cacheBeltShapeKey = "autofeeder-belts-" + _ownBlock!.Variant["side"];
             if (!meshCacheSystem.TryGetMesh(cacheBeltShapeKey, out _meshBelts))
             {
@@ -63,7 +63,7 @@ internal class BECoinpressAutofeeder : BlockEntityContainer
                 meshCacheSystem.SetMesh(cacheBeltShapeKey, _meshBelts);
             }
 
-            var gShape = Shape.TryGet(api, new AssetLocation("coinage", "shapes/block/autofeeder/gears.json"));
+            var gShape = Shape.TryGet(api, new AssetLocation(Constants.ModDomain, "shapes/block/autofeeder/gears.json"));
             var cacheGearKey = "autofeeder-gears-" + _ownBlock!.Variant["side"];
             if (!meshCacheSystem.TryGetMesh(cacheGearKey, out _meshGears))
             {
@@ -168,15 +168,15 @@ internal class BECoinpressAutofeeder : BlockEntityContainer
 
     void StartOrUpdateCoinpress()
     {
-        Coinpress?.RecieveClientPacket(null, 1002, new CoinpressAnimPacket { AnimationActive = true, AnimationSpeed = 2f * MechPowerConsumer!.TrueSpeed });
+        Coinpress?.RecieveClientPacket(null, BECoinpress.PacketIdScrewStart, new CoinpressAnimPacket { AnimationActive = true, AnimationSpeed = BECoinpress.AnimationSpeed * MechPowerConsumer!.TrueSpeed });
     }
     void PauseCoinpress()
     {
-        Coinpress?.RecieveClientPacket(null, 1004, new CoinpressAnimPacket { AnimationActive = true, AnimationSpeed = 0f });
+        Coinpress?.RecieveClientPacket(null, BECoinpress.PacketIdScrewContinue, new CoinpressAnimPacket { AnimationActive = true, AnimationSpeed = 0f });
     }
     void UnscrewCoinpress()
     {
-        Coinpress?.RecieveClientPacket(null, 1003, new CoinpressAnimPacket { AnimationActive = false, AnimationSpeed = 1.5f });
+        Coinpress?.RecieveClientPacket(null, BECoinpress.PacketIdUnscrew, new CoinpressAnimPacket { AnimationActive = false, AnimationSpeed = 1.5f });
     }
 
     private bool InsertPlanchetIntoPress()

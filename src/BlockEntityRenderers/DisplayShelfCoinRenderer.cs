@@ -88,7 +88,7 @@ internal class DisplayShelfCoinRenderer : IRenderer
 				if (shape is not null)
 				{
 					var bounds = shape.ShapeBounds;
-					var distFromBottom = 16 - bounds.Y2;
+					var distFromBottom = Constants.GridSquaresMax - bounds.Y2;
 					mesh.ModelTransform(new ModelTransform { Translation = new FastVec3f(0, -0.008f * distFromBottom, 0) });
 				}
 			}

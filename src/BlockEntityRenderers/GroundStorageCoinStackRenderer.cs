@@ -139,9 +139,8 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			coinMesh.Scale(new Vec3f(0, 0, 0), 19.2f / 64, thickness, 19.2f / 64);
 
 			var positions = GenerateCoinPlacements(yMax, xzMax, spacingY, seed);
-			const int floatsPerInstance = 9;
 
-			coinMesh.CustomFloats = new CustomMeshDataPartFloat(floatsPerInstance * xzMax * xzMax * yMax)
+			coinMesh.CustomFloats = new CustomMeshDataPartFloat(FloatsPerInstance * xzMax * xzMax * yMax)
 			{
 				Instanced = true,
 				InterleaveOffsets = [0, 16, 28], //4, 3, 2
@@ -160,7 +159,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 				float posX = (x + offsetX);
 				float posY = (y + offsetY);
 				float posZ = (z + offsetZ);
-				var offset = i * floatsPerInstance;
+				var offset = i * FloatsPerInstance;
 				valuesArray[offset + 0] = lightRGBsVec4.R;
 				valuesArray[offset + 1] = lightRGBsVec4.G;
 				valuesArray[offset + 2] = lightRGBsVec4.B;
@@ -172,7 +171,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 				valuesArray[offset + 8] = (float)Math.Cos(angle);
 			}
 
-			coinMesh.CustomFloats.Count = length * floatsPerInstance;
+			coinMesh.CustomFloats.Count = length * FloatsPerInstance;
 
 			_capi.Event.EnqueueMainThreadTask(() =>
 			{

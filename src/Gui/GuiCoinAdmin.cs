@@ -127,7 +127,7 @@ internal class GuiCoinAdmin : GuiDialog
 
     private IGuiElementCell HandleCreateShapeCell(long id, ElementBounds bounds)
     {
-        return new GuiElementDesignDetailCell(capi, bounds, new() { Id = id, Name = CollectibleUtils.GetCoinShape(id)?.Name, VoxelMap = new ushort[16] }, () =>
+        return new GuiElementDesignDetailCell(capi, bounds, new() { Id = id, Name = CollectibleUtils.GetCoinShape(id)?.Name, VoxelMap = new ushort[Constants.GridSquaresMax] }, () =>
         {
             Logger.Notification("AAA");
         });

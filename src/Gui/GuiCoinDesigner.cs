@@ -23,11 +23,11 @@ internal class GuiCoinDesigner : GuiDialog
     private bool _hadNameAtSomePoint;
     private bool _showNameError;
 
-    private ushort[] _voxelMap = new ushort[16];
+    private ushort[] _voxelMap = new ushort[Constants.GridSquaresMax];
     private FastVec2i _hoverIndexes = new();
 
     private bool _mouseIsDown;
-    private readonly bool[,] _swipedPositions = new bool[16, 16];
+    private readonly bool[,] _swipedPositions = new bool[Constants.GridSquaresMax, Constants.GridSquaresMax];
     private bool _togglingSquaresOn;
 
     private readonly Color ColorHoverBright = new(0.5, 0.8, 0.8);
@@ -126,7 +126,7 @@ internal class GuiCoinDesigner : GuiDialog
 
         if (slot?.Itemstack?.Item is ItemTrussell)
         {
-            if (slot.Itemstack.Attributes.TryGetLong("coinType") == null)
+            if (slot.Itemstack.Attributes.TryGetLong(CollectibleUtils.CoinDesignAttributeKey) == null)
             {
                 capi.ModLoader.GetModSystem<CoinageModSystem>().CreateCoinDesign(new CoinDesign
                 {
@@ -147,7 +147,7 @@ internal class GuiCoinDesigner : GuiDialog
     private bool HandleResetDesign()
     {
         HandleChangeCoinName("");
-        _voxelMap = new ushort[16];
+        _voxelMap = new ushort[Constants.GridSquaresMax];
         Recompose();
         return true;
     }
@@ -163,10 +163,10 @@ internal class GuiCoinDesigner : GuiDialog
     {
         ctx.LineWidth = 1;
 
-        for (var i = 0; i < 16 * 16; i++)
+        for (var i = 0; i < Constants.GridSquaresMax * Constants.GridSquaresMax; i++)
         {
-            int coordinateX = i % 16;
-            int coordinateY = i / 16;
+            int coordinateX = i % Constants.GridSquaresMax;
+            int coordinateY = i / Constants.GridSquaresMax;
 
             var x = scaled(1 + coordinateX * (GridBoxSize + GridGutterSize));
             var y = scaled(1 + coordinateY * (GridBoxSize + GridGutterSize));

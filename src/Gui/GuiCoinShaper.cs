@@ -73,7 +73,7 @@ internal class GuiCoinShaper : GuiDialog
         double innerPadding = GuiStyle.ElementToDialogPadding;
         int tabWidth = 120;
         ElementBounds dialogBounds = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle);
-        int gridSize = GridGutterSize * 15 + GridBoxSize * 16;
+        int gridSize = GridGutterSize * 15 + GridBoxSize * Constants.GridSquaresMax;
         ElementBounds nameTextInputBounds = ElementBounds.Fixed(5, innerPadding, gridSize, inputHeight);
         ElementBounds validationErrorTextBounds = nameTextInputBounds.BelowCopy(0, 2);
         ElementBounds gridBounds = validationErrorTextBounds.BelowCopy(0, 1).WithFixedSize(gridSize, gridSize).WithFixedPadding(2);
@@ -289,7 +289,7 @@ internal class GuiCoinShaper : GuiDialog
         int w = surface.Width;
         int h = surface.Height;
         ctx.SetSourceColor(ColorGridLines);
-        for (int i = 0; i <= 16; i++)
+        for (int i = 0; i <= Constants.GridSquaresMax; i++)
         {
             if (i is 0 or 16 or 8) continue;
 
@@ -331,11 +331,11 @@ internal class GuiCoinShaper : GuiDialog
     private void DrawGridDots(Context ctx, ImageSurface surface, ElementBounds currentBounds)
     {
         ctx.LineWidth = 2;
-        float boxSize = (float)(surface.Width - PointPadding * 2) / 16f;
-        for (int i = 0; i < 289; i++)
+        float boxSize = (float)(surface.Width - PointPadding * 2) / Constants.GridSquaresMax;
+        for (int i = 0; i < Constants.GridPointsMax * Constants.GridPointsMax; i++)
         {
-            int dx = i % 17;
-            int dy = i / 17;
+            int dx = i % Constants.GridPointsMax;
+            int dy = i / Constants.GridPointsMax;
             double x = PointPadding + dx * boxSize;
             double y = PointPadding + dy * boxSize;
             double rx = currentBounds.renderX + x - boxSize / 2;
@@ -364,7 +364,7 @@ internal class GuiCoinShaper : GuiDialog
     {
         if (_outlinePositions.Count < 2) return;
 
-        float boxSize = (float)(surface.Width - PointPadding * 2) / 16f;
+        float boxSize = (float)(surface.Width - PointPadding * 2) / Constants.GridSquaresMax;
         ctx.LineWidth = 4;
         ctx.LineJoin = LineJoin.Round;
         ctx.SetSourceColor(color);
@@ -393,7 +393,7 @@ internal class GuiCoinShaper : GuiDialog
         // Draw a little grid within the design position rect to emulate the size of a single item on the grid above it
         ctx.LineWidth = 1;
         ctx.SetSourceColor(ColorGridLines);
-        for (int i = 0; i <= 16; i++)
+        for (int i = 0; i <= Constants.GridSquaresMax; i++)
         {
             ctx.MoveTo(i / 16f * w + x, y);
             ctx.LineTo(i / 16f * w + x, y + h);
@@ -412,7 +412,7 @@ internal class GuiCoinShaper : GuiDialog
     {
         float inHeight = (float)_canvas.Bounds.InnerHeight;
         float inWidth = (float)_canvas.Bounds.InnerWidth;
-        float boxSize = (float)(inWidth - PointPadding * 2) / 16f;
+        float boxSize = (float)(inWidth - PointPadding * 2) / Constants.GridSquaresMax;
         float rectX = _designPosition.X + inWidth * _designScale;
         float rectY = _designPosition.Y + inHeight * _designScale;
 

@@ -26,7 +26,7 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
 
     private double TextWidth
     {
-        get => Bounds.InnerWidth - _iconSize - (double)(Padding * 2) - 10.0;
+        get => Bounds.InnerWidth - _iconSize - Padding * 2 - Spacing;
     }
 
     private double TextHeight
@@ -36,7 +36,7 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
 
     private double CellHeight
     {
-        get => Math.Max(30.0, (double)(Padding * 2) + this.TextHeight);
+        get => Math.Max(MinHeight, Padding * 2 + this.TextHeight);
     }
 
     public
@@ -78,7 +78,7 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
                         ctx.SetSourceSurface(surface, 0, 0);
                         TextExtents extents = Font.GetTextExtents(Text);
                         double top = (this.CellHeight - this.TextHeight - extents.YBearing) / 2.0;
-                        textUtil.AutobreakAndDrawMultilineTextAt(ctx, Font, Text, _iconSize + Padding + 10f, top, this.TextWidth);
+                        textUtil.AutobreakAndDrawMultilineTextAt(ctx, Font, Text, _iconSize + Padding + Spacing, top, this.TextWidth);
                         generateTexture(surface, ref _texture);
 
                         ctx.Rectangle(0.0, 0.0, Math.Ceiling(Bounds.OuterWidth), Bounds.OuterHeight);

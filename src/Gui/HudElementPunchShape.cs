@@ -37,7 +37,7 @@ internal class HudElementPunchShape : HudElementPreviewBox
         }
 
         float width = surface.Width - Padding * 2.0f;
-        float gridSize = width / 16.0f;
+        float gridSize = width / Constants.GridSquaresMax;
 
         ctx.LineWidth = 2.0;
         ctx.LineJoin = LineJoin.Bevel;

@@ -33,13 +33,13 @@ internal class HudElementTrussellDesign(ICoreClientAPI? capi)
     {
         ushort[] voxelMap = _design.VoxelMap;
         int oneIfCenter = _position == EnumDesignPreviewPosition.Center ? 1 : 0;
-        float gridSize = (surface.Width - Padding * 2.0f - oneIfCenter * 16) / 16.0f;
+        float gridSize = (surface.Width - Padding * 2.0f - oneIfCenter * Constants.GridSquaresMax) / Constants.GridSquaresMax;
 
         ctx.SetSourceColor(WhiteColor);
-        for (int i = 0; i < 16 * 16; i++)
+        for (int i = 0; i < Constants.GridSquaresMax * Constants.GridSquaresMax; i++)
         {
-            int x = i % 16;
-            int y = i / 16;
+            int x = i % Constants.GridSquaresMax;
+            int y = i / Constants.GridSquaresMax;
 
             // doesn't have to be precise pixels, but it makes for nicer drawing
             float xPos = x * (gridSize + oneIfCenter) + Padding;

@@ -85,7 +85,7 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
             if (!string.IsNullOrEmpty(designData?.CreatedBy))
             {
                 dsc.AppendLine(
-                    LangUtils.Colorize(LangUtils.Get("designed-by-{0}", designData.CreatedBy), "#d48b0d")
+                    LangUtils.Colorize(LangUtils.Get("designed-by-{0}", designData.CreatedBy), Constants.LabelColorDesignedBy)
                 );
             }
         }
@@ -97,7 +97,7 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
                 if (!shapeData.CreatedBy.Equals(designData?.CreatedBy ?? ""))
                 {
                     dsc.AppendLine(
-                        LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), "#ca70e0")
+                        LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), Constants.LabelColorShapedBy)
                     );
                 }
             }
@@ -108,14 +108,14 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
         if (designData is not null)
         {
             dsc.AppendLine(
-                LangUtils.Colorize(LangUtils.Get("design-id-{0}", designData.Id), "#aaaaaa")
+                LangUtils.Colorize(LangUtils.Get("design-id-{0}", designData.Id), Constants.LabelColorID)
             );
         }
 
         if (shapeData is not null)
         {
             dsc.AppendLine(
-                LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), "#aaaaaa")
+                LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), Constants.LabelColorID)
             );
         }
 
@@ -139,7 +139,7 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
             itemstack = itemstack.Clone();
             string coinSize = itemstack.Collectible.LastCodePart();
             itemstack.Attributes.SetLong(
-                "coinShape",
+                CollectibleUtils.CoinShapeAttributeKey,
                 coinSize switch
                 {
                     "sm" => -6,
@@ -149,7 +149,7 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
                 }
             );
             itemstack.Attributes.SetLong(
-                "coinType",
+                CollectibleUtils.CoinDesignAttributeKey,
                 -1
             );
             cache = false;

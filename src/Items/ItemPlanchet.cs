@@ -89,11 +89,11 @@ internal sealed class ItemPlanchet : ItemShapableMetalDisc
             if (!string.IsNullOrEmpty(shapeData.CreatedBy))
             {
                 dsc.AppendLine(
-                    LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), "#ca70e0")
+                    LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), Constants.LabelColorShapedBy)
                 );
             }
             dsc.AppendLine(LangUtils.Get("size-{0}", LangUtils.Get("size-" + itemStack.Collectible.LastCodePart())));
-            dsc.AppendLine(LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), "#aaaaaa"));
+            dsc.AppendLine(LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), Constants.LabelColorID));
         }
 
         base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
@@ -145,7 +145,7 @@ internal sealed class ItemPlanchet : ItemShapableMetalDisc
             string coinSize = itemstack.Collectible.LastCodePart();
 
             itemstack.Attributes.SetLong(
-                "coinShape",
+                CollectibleUtils.CoinShapeAttributeKey,
                 coinSize switch
                 {
                     "sm" => -6,

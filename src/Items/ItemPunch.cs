@@ -116,13 +116,13 @@ internal sealed class ItemPunch : Item
             if (!string.IsNullOrEmpty(shapeData.CreatedBy))
             {
                 dsc.AppendLine(
-                    LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), "#ca70e0")
+                    LangUtils.Colorize(LangUtils.Get("shaped-by-{0}", shapeData.CreatedBy), Constants.LabelColorShapedBy)
                 );
             }
 
             dsc.AppendLine(LangUtils.Get("size-{0}", LangUtils.Get("size-" + shapeData.Size.AsShortString())));
             dsc.AppendLine(
-                LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), "#aaaaaa")
+                LangUtils.Colorize(LangUtils.Get("shape-id-{0}", shapeData.Id), Constants.LabelColorID)
             );
         }
 

@@ -67,13 +67,13 @@ internal abstract class ItemShapableMetalDisc : ItemShapable
     
     private static void StartCoinAnimation(EntityAgent entity)
     {
-        if (!entity.AnimManager.IsAnimationActive("admirecoin"))
-            entity.AnimManager.StartAnimation("admirecoin");
+        if (!entity.AnimManager.IsAnimationActive(Constants.CoinAnimationName))
+            entity.AnimManager.StartAnimation(Constants.CoinAnimationName);
     }
 
     private static void StopCoinAnimation(EntityAgent entity)
     {
-        if (entity.AnimManager.IsAnimationActive("admirecoin"))
-            entity.AnimManager.StopAnimation("admirecoin");
+        if (entity.AnimManager.IsAnimationActive(Constants.CoinAnimationName))
+            entity.AnimManager.StopAnimation(Constants.CoinAnimationName);
     }
 }

@@ -80,10 +80,10 @@ internal sealed class ItemTrussell : Item
         {
             if (!string.IsNullOrEmpty(itemDesign.CreatedBy))
             {
-                dsc.AppendLine(LangUtils.Get("designed-by-{0}", itemDesign.CreatedBy!).Colorize("#d48b0d"));
+                dsc.AppendLine(LangUtils.Get("designed-by-{0}", itemDesign.CreatedBy!).Colorize(Constants.LabelColorDesignedBy));
             }
 
-            dsc.AppendLine(LangUtils.Get("design-id-{0}", itemDesign.Id).Colorize("#aaaaaa"));
+            dsc.AppendLine(LangUtils.Get("design-id-{0}", itemDesign.Id).Colorize(Constants.LabelColorID));
         }
 
         base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);

@@ -22,7 +22,7 @@ class CharacterSystem_OnMatchesGridRecipePatch
       return;
     }
 
-    if (recipe.Output.Code.Domain.Equals("coinage"))
+    if (recipe.Output.Code.Domain.Equals(Constants.ModDomain))
     {
       if (
         CoinageModSystem.StaticSelf?.Config?.RequireCreateCoinPermissionToCraftCoinageItems

@@ -71,7 +71,7 @@ class InventoryBase_OpenPatch
 
     if (
       item?.Code is { } code
-      && code.Domain.Equals("coinage")
+      && code.Domain.Equals(Constants.ModDomain)
       && LegacyItemMatcher.IsMatch(code.Path)
     )
     {
@@ -88,7 +88,7 @@ class InventoryBase_OpenPatch
       long? coinDesignId = CollectibleUtils.GetCoinDesignId(itemstack);
       if (coinDesignId is { })
       {
-        replacement.Attributes.SetLong("coinType", coinDesignId.Value);
+        replacement.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinDesignId.Value);
       }
 
       // Set shape ID value based on old enum ordering
@@ -109,7 +109,7 @@ class InventoryBase_OpenPatch
       if (val is null)
         return;
 
-      replacement.Attributes.SetLong("coinShape", val.Value);
+      replacement.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, val.Value);
 
       slot.Itemstack = replacement;
       slot.MarkDirty();

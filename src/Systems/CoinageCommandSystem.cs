@@ -57,7 +57,7 @@ internal class CoinageCommandSystem : ModSystem
 
   private TextCommandResult HandleOpenAdminPanel(TextCommandCallingArgs args)
   {
-    (_api.Network.GetChannel("coinage_network") as IServerNetworkChannel).SendPacket(new Packets.NetworkOpenDialog(), args.Caller.Player as IServerPlayer);
+    (_api.Network.GetChannel(Constants.ModNetwork) as IServerNetworkChannel).SendPacket(new Packets.NetworkOpenDialog(), args.Caller.Player as IServerPlayer);
     return new TextCommandResult()
     {
       Status = EnumCommandStatus.Success,
