@@ -164,9 +164,9 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
         }
 
         ItemSlot itemslot = byPlayer.Entity.LeftHandItemSlot;
-        ItemStack? out_itemstack = itemslot?.Itemstack;
+        ItemStack? trussellStack = itemslot?.Itemstack;
 
-        if (out_itemstack?.Item is not ItemTrussell || !out_itemstack.GetCoinDesignId().HasValue)
+        if (trussellStack?.Item is not ItemTrussell || !trussellStack.GetCoinDesignId().HasValue)
         {
             return false;
         }
@@ -183,7 +183,7 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
             if (CanMakeCoin || CanMakeTrussell)
             {
                 Random rand = Api.World.Rand;
-                long coinDesignId = out_itemstack.GetCoinDesignId().Value;
+                long coinDesignId = trussellStack.GetCoinDesignId().Value;
 
                 Vec3d motion = new Vec3d(
                     (rand.NextDouble() - 0.5) / 20,
@@ -210,7 +210,7 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
                 }
 
                 AnvilSlot.Itemstack.Collectible.DamageItem(world, byPlayer.Entity, AnvilSlot);
-                out_itemstack.Collectible.DamageItem(world, byPlayer.Entity, itemslot);
+                trussellStack.Collectible.DamageItem(world, byPlayer.Entity, itemslot);
                 invs.ActiveHotbarSlot.Itemstack.Collectible.DamageItem(world, byPlayer.Entity, invs.ActiveHotbarSlot);
             }
             else

@@ -65,15 +65,15 @@ public class BECoinbag : BlockEntityContainer, IRotatable
 
     public bool OnBlockInteractStart(IPlayer byPlayer, BlockSelection blockSel)
     {
-        bool sprint = byPlayer.Entity.Controls.Sneak;
-        bool sneak = !sprint;
+        bool putIn = byPlayer.Entity.Controls.Sneak;
+        bool takeOut = !putIn;
         bool sprintFull = byPlayer.Entity.Controls.Sprint;
 
         ItemSlot bestslot = _inventory.FirstNonEmptySlot;
         ItemSlot hotbarslot = byPlayer.InventoryManager.ActiveHotbarSlot;
         _inventory.Open(byPlayer);
 
-        if (sneak && bestslot != null)
+        if (takeOut && bestslot != null)
         {
             // Take stuff out
             ItemStack stack = sprintFull ? bestslot.TakeOutWhole() : bestslot.TakeOut(1);
@@ -89,7 +89,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
             MarkDirty(true);
         }
 
-        if (sprint && !hotbarslot.Empty && hotbarslot.Itemstack.Item is ItemShapableMetalDisc)
+        if (putIn && !hotbarslot.Empty && hotbarslot.Itemstack.Item is ItemShapableMetalDisc)
         {
             if (bestslot == null)
             {
@@ -157,7 +157,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
         _inventory.OnInventoryOpened += OnInvOpened;
     }
 
-    private void Inventory_SlotModified(int obj)
+    private void Inventory_SlotModified(int slotId)
     {
         MarkDirty(false);
     }

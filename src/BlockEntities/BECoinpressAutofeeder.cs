@@ -149,12 +149,12 @@ internal class BECoinpressAutofeeder : BlockEntityContainer
 
         if (Coinpress.CanUnscrew)
         {
-            _stampCallbackId = Api.Event.RegisterCallback((a) => { UnscrewCoinpress(); UnregisterStampCallback(); }, 3500 + Api.World.Rand.Next(-250, 250));
+            _stampCallbackId = Api.Event.RegisterCallback((dt) => { UnscrewCoinpress(); UnregisterStampCallback(); }, 3500 + Api.World.Rand.Next(-250, 250));
         }
         else
         {
             _stampCallbackId = Api.Event.RegisterCallback(
-                (b) =>
+                (dt) =>
                 {
                     InsertPlanchetIntoPress();
                     StartOrUpdateCoinpress();

@@ -125,8 +125,8 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 
 		if (CollectibleUtils.WaitUntilShapeAndDesignLoaded(stack, () => { PrepareMeshFor(groundStorage); }, true)) return;
 
-		var thatCollectible = stack.Collectible;
-		var cms = thatCollectible as IContainedMeshSource;
+		var collectible = stack.Collectible;
+		var cms = collectible as IContainedMeshSource;
 		if (cms == null) return;
 
 		TyronThreadPool.QueueTask(() =>
@@ -135,7 +135,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			coinMesh.Rotate(new Vec3f(0, .5f, 0), MathF.PI / 2, 0, 0);
 			//move by half width, and insert it in surface
 			coinMesh.Translate(-.5f, -7f / 16f, 0);
-			var thickness = thatCollectible is ItemCoin ? .43f : .6f;
+			var thickness = collectible is ItemCoin ? .43f : .6f;
 			coinMesh.Scale(new Vec3f(0, 0, 0), 19.2f / 64, thickness, 19.2f / 64);
 
 			var positions = GenerateCoinPlacements(yMax, xzMax, spacingY, seed);

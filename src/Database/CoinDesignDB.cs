@@ -31,18 +31,18 @@ internal class CoinDesignDB : SqliteDBBase
     {
         using SqliteConnection connection = GetConnection();
         connection.Open();
-        IEnumerable<CoinDesign> stamps = connection.ExecuteQuery<CoinDesign>($"SELECT * FROM {Table} WHERE Id = @id LIMIT 1", new { id = coinTypeId });
+        IEnumerable<CoinDesign> designs = connection.ExecuteQuery<CoinDesign>($"SELECT * FROM {Table} WHERE Id = @id LIMIT 1", new { id = coinTypeId });
         connection.Close();
-        return stamps.FirstOrDefault();
+        return designs.FirstOrDefault();
     }
 
     public IEnumerable<CoinDesign> GetCoinDesigns(long skip, long take)
     {
         using SqliteConnection connection = GetConnection();
         connection.Open();
-        IEnumerable<CoinDesign> stamps = connection.ExecuteQuery<CoinDesign>($"SELECT * FROM {Table} ORDER BY Id LIMIT @take OFFSET @skip", new{skip, take});
+        IEnumerable<CoinDesign> designs = connection.ExecuteQuery<CoinDesign>($"SELECT * FROM {Table} ORDER BY Id LIMIT @take OFFSET @skip", new{skip, take});
         connection.Close();
-        return stamps;
+        return designs;
     }
 
     public IEnumerable<long> GetCoinDesignIds(long skip, long take)

@@ -7,7 +7,7 @@ namespace Coinage.Gui;
 
 internal class GuiAnvilPile : GuiDialogBlockEntity
 {
-    public GuiAnvilPile(string DialogTitle, InventoryBase Inventory, BlockPos BlockEntityPosition, ICoreClientAPI capi) : base(DialogTitle, Inventory, BlockEntityPosition, capi)
+    public GuiAnvilPile(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPosition, ICoreClientAPI capi) : base(dialogTitle, inventory, blockEntityPosition, capi)
     {
         if (IsDuplicate)
         {
@@ -39,7 +39,7 @@ internal class GuiAnvilPile : GuiDialogBlockEntity
 
         var ElementInvBounds = ElementBounds.Fixed(0, 0, 90, 200);
         var anvilSlotBounds = ElementStdBounds.SlotGrid(EnumDialogArea.None, 22, 120, 1, 1);
-        var planckSlotBounds = ElementStdBounds.SlotGrid(EnumDialogArea.None, 22, 50, 1, 1);
+        var planchetSlotBounds = ElementStdBounds.SlotGrid(EnumDialogArea.None, 22, 50, 1, 1);
 
         var DialogInvBounds = ElementBounds.Fill
             .WithFixedPadding(GuiStyle.ElementToDialogPadding);
@@ -47,18 +47,18 @@ internal class GuiAnvilPile : GuiDialogBlockEntity
         DialogInvBounds.BothSizing = ElementSizing.FitToChildren;
         DialogInvBounds.WithChildren(ElementInvBounds);
 
-        var MettingInvBounds = ElementStdBounds.AutosizedMainDialog
+        var dialogBounds = ElementStdBounds.AutosizedMainDialog
             .WithAlignment(EnumDialogArea.RightTop)
             .WithFixedAlignmentOffset(-GuiStyle.DialogToScreenPadding, 0);
 
         ClearComposers();
         SingleComposer = capi.Gui
-            .CreateCompo("bepile" + BlockEntityPosition?.ToString(), MettingInvBounds)
+            .CreateCompo("bepile" + BlockEntityPosition?.ToString(), dialogBounds)
             .AddShadedDialogBG(DialogInvBounds, true, 5, 0.75f)
             .AddDialogTitleBar(DialogTitle, OnTitleBarClose)
             .BeginChildElements(DialogInvBounds)
                 .AddItemSlotGrid(Inventory, SendInvPacket, 1, new int[] { 0 }, anvilSlotBounds, "anvilSlot")
-                .AddItemSlotGrid(Inventory, SendInvPacket, 1, new int[] { 1 }, planckSlotBounds, "planchetSlot")
+                .AddItemSlotGrid(Inventory, SendInvPacket, 1, new int[] { 1 }, planchetSlotBounds, "planchetSlot")
             .EndChildElements()
             .Compose();
 

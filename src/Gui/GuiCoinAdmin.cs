@@ -34,8 +34,8 @@ internal class GuiCoinAdmin : GuiDialog
         bgBounds.BothSizing = ElementSizing.FitToChildren;
 
         ElementBounds bounds = ElementBounds.Fixed(0, 0, scaled(400), scaled(30));
-        ElementBounds derpBounds = bounds.BelowCopy().WithFixedHeight(scaled(300));
-        ElementBounds listBounds = derpBounds.CopyOnlySize().WithFixedWidth(derpBounds.fixedWidth - 20);
+        ElementBounds clipBounds = bounds.BelowCopy().WithFixedHeight(scaled(300));
+        ElementBounds listBounds = clipBounds.CopyOnlySize().WithFixedWidth(clipBounds.fixedWidth - 20);
         ElementBounds scrollbarBounds = listBounds.RightCopy().WithFixedWidth(20);
 
         CairoFont font = CairoFont.WhiteMediumText();
@@ -48,8 +48,8 @@ internal class GuiCoinAdmin : GuiDialog
             .AddDialogTitleBar(LangUtils.Get("admindialog-title"), () => TryClose())
             .BeginChildElements(bgBounds)
                 .AddHorizontalTabs(Tabs, bounds, HandleTabClicked, font, hoverFont)
-                .BeginClip(derpBounds)
-                .AddInset(derpBounds.CopyOnlySize(), 4)
+                .BeginClip(clipBounds)
+                .AddInset(clipBounds.CopyOnlySize(), 4)
                 .AddIf(_tabThing == EnumRequestThing.Design)
                     .AddCellList<long>(listBounds, HandleCreateDesignCell, key: "list")
                 .EndIf()
@@ -66,7 +66,7 @@ internal class GuiCoinAdmin : GuiDialog
         {
             _ids = res.ThingIds ?? [];
             _listElement.ReloadCells(_ids);
-            SingleComposer.GetScrollbar("scrollbar").SetHeights((float)derpBounds.fixedHeight, (float)_listElement.Bounds.fixedHeight);
+            SingleComposer.GetScrollbar("scrollbar").SetHeights((float)clipBounds.fixedHeight, (float)_listElement.Bounds.fixedHeight);
             _isLoading = false;
         });
     }

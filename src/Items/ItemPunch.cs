@@ -27,7 +27,7 @@ internal sealed class ItemPunch : Item
                 {
                     MouseButton = EnumMouseButton.Right,
                     ActionLangCode = "coinage:itemhelp-create-shape",
-                    ShouldApply = (interation, blockSelection, entitySelection) =>
+                    ShouldApply = (interaction, blockSelection, entitySelection) =>
                     {
                         long? id = CollectibleUtils.GetCoinShapeId(inSlot.Itemstack);
 

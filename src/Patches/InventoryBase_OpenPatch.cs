@@ -95,7 +95,7 @@ class InventoryBase_OpenPatch
       bool isSquare = StringUtil.ContainsFast(path, "square");
       var sizeCategory = path.Split('-')[^1];
 
-      long? val = (isSquare, sizeCategory) switch
+      long? legacyShapeId = (isSquare, sizeCategory) switch
       {
         (false, "sm") => -6L,
         (false, "md") => -5L,
@@ -106,10 +106,10 @@ class InventoryBase_OpenPatch
         _ => null,
       };
 
-      if (val is null)
+      if (legacyShapeId is null)
         return;
 
-      replacement.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, val.Value);
+      replacement.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, legacyShapeId.Value);
 
       slot.Itemstack = replacement;
       slot.MarkDirty();

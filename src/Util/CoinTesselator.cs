@@ -42,15 +42,15 @@ class CoinTesselator {
     }
 
     private static void GenerateCoinShapeGeometry(MeshDataBuilder builder, CoinShape shape, bool includeRim, bool includeCenter) {
-        var floatCoords = GeometryUtils.RemoveCollinearPointsFromPolygon(shape.ShapePoints);
-        var points = floatCoords.Select(p => new FastVec2f(p.X, p.Y)).ToArray();
+        var trimmedPoints = GeometryUtils.RemoveCollinearPointsFromPolygon(shape.ShapePoints);
+        var points = trimmedPoints.Select(p => new FastVec2f(p.X, p.Y)).ToArray();
 
         var centerPoints = (FastVec2f[])points.Clone();
         if (!GeometryUtils.IsClockwise(centerPoints)) Array.Reverse(centerPoints);
 
-        int count = floatCoords.Length;
+        int count = trimmedPoints.Length;
         if(!GeometryUtils.IsClockwise(points)) {
-            Array.Reverse(floatCoords);
+            Array.Reverse(trimmedPoints);
             Array.Reverse(points);
         }
 
