@@ -550,7 +550,7 @@ namespace Coinage
 
             if (dict.TryAdd(id, (byte)1))
             {
-                var channel = (_api.Network.GetChannel(Constants.ModNetwork) as IClientNetworkChannel);
+                var channel = _api.Network.GetChannel(Constants.ModNetwork) as IClientNetworkChannel;
                 Logger.Notification($"Adding {resourceName} {id} to server request batch");
                 _api.Event.EnqueueMainThreadTask(() =>
                 {

@@ -206,7 +206,7 @@ public class BECoinbag : BlockEntityContainer, IRotatable
         var scaleMax = 5;
         var count = _inventory.Count;
         var itemCount = _inventory.Count(slot => !slot.Empty);
-        var size = (float)(scaleCap + (int)Math.Ceiling((float)itemCount / count * (scaleMax - scaleCap)));
+        var size = scaleCap + (int)Math.Ceiling((float)itemCount / count * (scaleMax - scaleCap));
         return $"coinbag{size}";
     }
 

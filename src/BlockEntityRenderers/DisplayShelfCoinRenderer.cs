@@ -164,8 +164,7 @@ internal class DisplayShelfCoinRenderer : IRenderer
 		for (var i = 0; i < storage.Inventory.Count && i < selections.Length; i++)
 		{
 			var selection = selections[i];
-			var offset = ((selection.X1 + selection.X2) / 2, selection.Y1, (selection.Z1 + selection.Z2) / 2);
-			var move = new Vec3f(offset.Item1, offset.Item2, offset.Item3);
+			var move = new Vec3f((selection.X1 + selection.X2) / 2, selection.Y1, (selection.Z1 + selection.Z2) / 2);
 			move = new Matrixf().RotateY(storage.MeshAngleRad).TransformVector(move.ToVec4f(0)).XYZ;
 			var mat = new Matrixf().Identity();
 			mat = mat

@@ -115,8 +115,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 	{
 		var stack = groundStorage.Inventory[0]?.Itemstack;
 		if (stack == null) return;
-		var renderLogic = stack;
-		var coinStackSettings = renderLogic.ItemAttributes["coinStack"];
+		var coinStackSettings = stack.ItemAttributes["coinStack"];
 		if (coinStackSettings == null) return;
 		var yMax = coinStackSettings["layers"].AsInt(1);
 		var xzMax = (short)coinStackSettings["rowsAndCols"].AsInt(1);
@@ -156,17 +155,14 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			for (var i = 0; i < length; i++)
 			{
 				var (x, y, z, offsetX, offsetY, offsetZ, angle) = positions[i];
-				float posX = (x + offsetX);
-				float posY = (y + offsetY);
-				float posZ = (z + offsetZ);
 				var offset = i * FloatsPerInstance;
 				valuesArray[offset + 0] = lightRGBsVec4.R;
 				valuesArray[offset + 1] = lightRGBsVec4.G;
 				valuesArray[offset + 2] = lightRGBsVec4.B;
 				valuesArray[offset + 3] = lightRGBsVec4.A;
-				valuesArray[offset + 4] = posX;
-				valuesArray[offset + 5] = posY;
-				valuesArray[offset + 6] = posZ;
+				valuesArray[offset + 4] = x + offsetX;
+				valuesArray[offset + 5] = y + offsetY;
+				valuesArray[offset + 6] = z + offsetZ;
 				valuesArray[offset + 7] = (float)Math.Sin(angle);
 				valuesArray[offset + 8] = (float)Math.Cos(angle);
 			}
@@ -206,13 +202,12 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 		var dimensionOfSingleCell = 16f / rowsAndCols;
 		const float MAX_HORIZONTAL_OFFSET = 0.00875f;
 		const float MAX_VERTICAL_OFFSET = 0.001f;
-		var customSpacingBetweenCoins = spacingY;
 		var outEffectivePositions = new (float X, float Y, float Z, float OffsetX, float OffsetY, float OffsetZ, float Angle)[totalCoins];
 		for (var i = 0; i < totalCoins; i++)
 		{
 			var minValue = counters.Min();
 			var indexOfMinValue = Array.IndexOf(counters, minValue);
-			const float extraRotation = 4f;
+			const int extraRotation = 4;
 			var x = indexOfMinValue % rowsAndCols;
 			var y = indexOfMinValue / rowsAndCols;
 			var cX = rnd.Next(rowsAndCols);
@@ -222,7 +217,7 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			var finalY = randomChoice ? cY : x;
 			var posX = ((finalX * dimensionOfSingleCell) + positionOffset) / 16;
 			var posZ = ((finalY * dimensionOfSingleCell) + positionOffset) / 16;
-			var posY = (counters[finalX * rowsAndCols + finalY] * (verticalSpacing + customSpacingBetweenCoins)) / 16;
+			var posY = (counters[finalX * rowsAndCols + finalY] * (verticalSpacing + spacingY)) / 16;
 			counters[finalX * rowsAndCols + finalY]++;
 
 			var varX = GetVariation(MAX_HORIZONTAL_OFFSET);
@@ -234,8 +229,8 @@ internal class GroundStorageCoinStackRenderer : IRenderer
 			var chance2 = rnd.NextSingle();
 
 			var angle = ticksAngle * 90;
-			if (chance > .7) angle += (int)extraRotation;
-			else if (chance2 < .3) angle -= (int)extraRotation;
+			if (chance > .7) angle += extraRotation;
+			else if (chance2 < .3) angle -= extraRotation;
 
 			outEffectivePositions[i] = (posX, posY, posZ, varX, varY, varZ, angle * GameMath.DEG2RAD);
 		}

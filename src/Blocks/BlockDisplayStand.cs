@@ -63,7 +63,6 @@ internal class BlockDisplayStand : BlockShapeMaterialFromAttributes
     {
         if (blockAccessor.GetBlockEntity(pos) is BEDisplayStand be)
         {
-            _ = be.UsableSlots;
             var boxes = SelectionBoxesByType[be.Type].ToArray(); // Copy so the values in dictionary don't get rotated many times
             for (var i = 0; i < boxes.Length; i++)
             {

@@ -117,11 +117,11 @@ internal class GuiElementDesignDetailCell : GuiElementTextBase, IGuiElementCell
 
         if (!IsPositionInside(api.Input.MouseX, api.Input.MouseY))
         {
-            api.Render.Render2DTexturePremultipliedAlpha((int)_texture!.TextureId, Bounds.absX, Bounds.absY, Math.Ceiling(Bounds.OuterWidth), Bounds.OuterHeight, 50);
+            api.Render.Render2DTexturePremultipliedAlpha(_texture!.TextureId, Bounds.absX, Bounds.absY, Math.Ceiling(Bounds.OuterWidth), Bounds.OuterHeight, 50);
         }
         else
         {
-            api.Render.Render2DTexturePremultipliedAlpha((int)_hoverTexture!.TextureId, Bounds.absX, Bounds.absY, Math.Ceiling(Bounds.OuterWidth), Bounds.OuterHeight, 50);
+            api.Render.Render2DTexturePremultipliedAlpha(_hoverTexture!.TextureId, Bounds.absX, Bounds.absY, Math.Ceiling(Bounds.OuterWidth), Bounds.OuterHeight, 50);
         }
     }
 

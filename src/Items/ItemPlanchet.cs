@@ -107,7 +107,7 @@ internal sealed class ItemPlanchet : ItemShapableMetalDisc
     {
         base.OnCreatedByCrafting(allInputSlots, outputSlot, byRecipe);
 
-        if (outputSlot as DummySlot != null)
+        if (outputSlot is DummySlot)
         {
             return;
         }

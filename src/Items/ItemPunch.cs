@@ -179,7 +179,7 @@ internal sealed class ItemPunch : Item
     {
         base.OnCreatedByCrafting(allInputSlots, outputSlot, byRecipe);
 
-        if (outputSlot as DummySlot != null)
+        if (outputSlot is DummySlot)
         {
             return;
         }

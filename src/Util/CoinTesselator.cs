@@ -251,10 +251,10 @@ class CoinTesselator {
                 var x0 = fromX;     var x1 = toX;     var z0 = fromY;   var z1 = toY;
                 float y0 = -0.25f, y1 =  1.25f;
 
-                var u1 = Math.Clamp(fromX / 1f, 3, 13);
-                var v1 = Math.Clamp(fromY / 1f, 3, 13);
-                var u2 = Math.Clamp(toX   / 1f, 3, 13);
-                var v2 = Math.Clamp(toY   / 1f, 3, 13);
+                var u1 = Math.Clamp(fromX, 3, 13);
+                var v1 = Math.Clamp(fromY, 3, 13);
+                var u2 = Math.Clamp(toX, 3, 13);
+                var v2 = Math.Clamp(toY, 3, 13);
 
                 for (int i = 0; i < 6; i++) {
                     var axis = axes[i];
