@@ -456,7 +456,7 @@ namespace Coinage
                 ItemSlot slot = fromPlayer.InventoryManager.ActiveHotbarSlot;
                 if (slot?.Itemstack?.Item is ItemPunch && slot.Itemstack.GetCoinShapeId() is null)
                 {
-                    slot.Itemstack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
+                    CollectibleUtils.SetCoinShapeId(slot.Itemstack, shape.Id);
                     slot.MarkDirty();
                 }
                 else if (!fromPlayer.InventoryManager.Find((ItemSlot s) =>
@@ -464,14 +464,14 @@ namespace Coinage
                     bool found = s.Itemstack?.Item is ItemPunch && s.Itemstack.GetCoinShapeId() is null;
                     if (found)
                     {
-                        s.Itemstack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
+                        CollectibleUtils.SetCoinShapeId(s.Itemstack, shape.Id);
                         s.MarkDirty();
                     }
                     return found;
                 }))
                 {
                     ItemStack stack = new ItemStack(_api.World.Items.First(item => item.FirstCodePart() == "punch"));
-                    stack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, shape.Id);
+                    CollectibleUtils.SetCoinShapeId(stack, shape.Id);
                     fromPlayer.InventoryManager.TryGiveItemstack(stack, true);
                 }
             }

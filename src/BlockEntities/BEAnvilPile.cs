@@ -197,7 +197,7 @@ internal class BEAnvilPile : BlockEntityOpenableContainer
                     ItemStack coin = new(Api.World.GetItem(PlanchetSlot.Itemstack.Item.CodeWithPart("coin", 0)), 1);
                     PlanchetSlot.TakeOut(1);
                     coin.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinDesignId);
-                    coin.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, coinShapeId);
+                    CollectibleUtils.SetCoinShapeId(coin, coinShapeId);
 
                     Api.World.SpawnItemEntity(coin, Pos.ToVec3d().AddCopy(new Vec3d(0.5, 0.5, 0.5)), motion);
 

@@ -302,7 +302,7 @@ internal class BECoinpress : BlockEntityContainer
 		
 		// Coin output
 		var coinItemStack = new ItemStack(world.GetItem(usedPlanchet.Collectible.CodeWithPart("coin", 0)));
-		coinItemStack.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, usedPlanchet.GetCoinShapeId().Value);
+		CollectibleUtils.SetCoinShapeId(coinItemStack, usedPlanchet.GetCoinShapeId().Value);
 		coinItemStack.Attributes.SetLong(CollectibleUtils.CoinDesignAttributeKey, coinId);
 		
 		SpawnCoinInBestSpot(byPlayer, coinItemStack);

@@ -138,8 +138,8 @@ internal sealed class ItemCoin : ItemShapableMetalDisc
         {
             itemstack = itemstack.Clone();
             string coinSize = itemstack.Collectible.LastCodePart();
-            itemstack.Attributes.SetLong(
-                CollectibleUtils.CoinShapeAttributeKey,
+            CollectibleUtils.SetCoinShapeId(
+                itemstack,
                 coinSize switch
                 {
                     "sm" => -6,

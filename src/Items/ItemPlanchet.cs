@@ -144,8 +144,8 @@ internal sealed class ItemPlanchet : ItemShapableMetalDisc
             itemstack = itemstack.Clone();
             string coinSize = itemstack.Collectible.LastCodePart();
 
-            itemstack.Attributes.SetLong(
-                CollectibleUtils.CoinShapeAttributeKey,
+            CollectibleUtils.SetCoinShapeId(
+                itemstack,
                 coinSize switch
                 {
                     "sm" => -6,

@@ -109,7 +109,7 @@ class InventoryBase_OpenPatch
       if (legacyShapeId is null)
         return;
 
-      replacement.Attributes.SetLong(CollectibleUtils.CoinShapeAttributeKey, legacyShapeId.Value);
+      CollectibleUtils.SetCoinShapeId(replacement, legacyShapeId.Value);
 
       slot.Itemstack = replacement;
       slot.MarkDirty();
